@@ -1,0 +1,21 @@
+namespace Tally.Domain.Operations;
+
+public enum OperationType
+{
+    Deposit,
+    Withdrawal,
+    InternalTransfer,
+    Swap,
+    BridgeOut,
+    BridgeIn,
+    Stake,
+    Unstake,
+    /// <summary>
+    /// Withdraw is a separate member from Withdrawal, so the two are not interchangeable.
+    /// </summary>
+    Withdraw,
+    StakingReward,
+    ContractCall,
+    Spam,
+    Unknown,
+}

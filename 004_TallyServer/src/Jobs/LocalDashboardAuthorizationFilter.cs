@@ -1,0 +1,36 @@
+using Hangfire.Dashboard;
+using Microsoft.AspNetCore.Http;
+
+namespace Tally.Server.Jobs;
+
+/// <summary>
+/// Allows the Hangfire dashboard only to clients reaching this host over loopback.
+/// The dashboard itself performs mutations (queueing jobs) via POSTs that carry a
+/// CSRF token scoped to its own session, which the SPA never obtains, so a request
+/// gate here is sufficient; remote access, once authentication lands, should replace
+/// this with an authorized operator policy.
+/// </summary>
+public sealed class LocalDashboardAuthorizationFilter: IDashboardAuthorizationFilter {
+    /// <summary>
+    /// The connection's local address stands in as the host, so a client connecting from the same
+    /// address it connected to counts as local.
+    /// </summary>
+    public bool Authorize(DashboardContext context) {
+        var connection = context.GetHttpContext().Connection;
+        return IsLocal(connection.RemoteIpAddress?.ToString(), connection.LocalIpAddress?.ToString() ?? "");
+    }
+
+    public static bool IsLocal(string? remoteIpAddress, string requestHost) {
+        // A missing or unparsable remote address is denied.
+        if (remoteIpAddress is null || !System.Net.IPAddress.TryParse(remoteIpAddress, out System.Net.IPAddress? remote)) {
+            return false;
+        }
+        if (System.Net.IPAddress.IsLoopback(remote)) {
+            return true;
+        }
+        // Otherwise access is granted only when the remote address equals the given host address
+        // exactly; an empty host never parses and so denies.
+        return System.Net.IPAddress.TryParse(requestHost ?? "", out System.Net.IPAddress? host)
+               && host.Equals(remote);
+    }
+}
