@@ -11,7 +11,7 @@ public static class RateLimit
     public static bool IsRetryable(HttpStatusCode status)
         => status is HttpStatusCode.TooManyRequests or HttpStatusCode.BadGateway or HttpStatusCode.ServiceUnavailable or HttpStatusCode.GatewayTimeout;
 
-    public static TimeSpan Delay(int attempt, RetryConditionHeaderValue? retryAfter)
+    public static TimeSpan Delay(int attempt, RetryConditionHeaderValue? retryAfter = null)
     {
         // Prefer the server's own hint; cap it so a bogus value cannot stall a scan.
         var hinted = retryAfter?.Delta ?? (retryAfter?.Date is { } at ? at - DateTimeOffset.UtcNow : null);

@@ -93,11 +93,11 @@ public static class Classifier
 
         // A failed call is typed as a contract call and flagged for review, whatever moved.
         if (facts.Failed)
-            return new Classification(OperationType.ContractCall, needsReview: true, primary, flows);
+            return new Classification(OperationType.ContractCall, Hidden: true, primary, flows);
 
         // A call to a staking contract is typed by its method name.
         if (target is { Kind: Labels.ContractKind.Staking })
-            return new Classification(StakingType(facts.Method, outgoing.Count > 0, incoming.Count > 0), needsReview: false, primary, flows);
+            return new Classification(StakingType(facts.Method, outgoing.Count > 0, incoming.Count > 0), Hidden: false, primary, flows);
 
         // Nothing net in or out across our wallets.
         if (outgoing.Count == 0 && incoming.Count == 0)
@@ -105,16 +105,16 @@ public static class Classifier
             // Some wallet still moved by a nonzero amount, so value only shifted between our own
             // wallets.
             if (netByAsset.Values.Any(amount => amount != 0))
-                return new Classification(OperationType.InternalTransfer, needsReview: false, primary, flows);
+                return new Classification(OperationType.InternalTransfer, Hidden: false, primary, flows);
 
             return sawSpam
-                ? new Classification(OperationType.Spam, needsReview: true, primary, flows)
-                : new Classification(OperationType.ContractCall, needsReview: true, primary, flows);
+                ? new Classification(OperationType.Spam, Hidden: true, primary, flows)
+                : new Classification(OperationType.ContractCall, Hidden: true, primary, flows);
         }
 
         // One asset left and another arrived: a swap.
         if (outgoing.Count > 0 && incoming.Count > 0)
-            return new Classification(OperationType.Swap, needsReview: false, primary, flows);
+            return new Classification(OperationType.Swap, Hidden: false, primary, flows);
 
         // Only value left us.
         if (outgoing.Count > 0)
@@ -129,8 +129,8 @@ public static class Classifier
 
             // A bridge-out carries the bridge's protocol rather than the primary one.
             return viaBridge is null
-                ? new Classification(OperationType.Withdrawal, needsReview: false, primary, flows)
-                : new Classification(OperationType.BridgeOut, needsReview: false, viaBridge.Protocol, flows);
+                ? new Classification(OperationType.Withdrawal, Hidden: false, primary, flows)
+                : new Classification(OperationType.BridgeOut, Hidden: false, viaBridge.Protocol, flows);
         }
 
         // Value arriving from a bridge contract, or through a call to one, is a bridge-in.
@@ -138,14 +138,14 @@ public static class Classifier
                 .Select(leg => context.Contract(leg.From))
                 .FirstOrDefault(known => known?.Kind == Labels.ContractKind.Bridge)
             is { } inBridge)
-            return new Classification(OperationType.BridgeIn, needsReview: false, inBridge.Protocol, flows);
+            return new Classification(OperationType.BridgeIn, Hidden: false, inBridge.Protocol, flows);
 
         // Checked after the leg scan, so a bridge found on an incoming leg sets the protocol
         // first.
         if (target is { Kind: Labels.ContractKind.Bridge } bridge)
-            return new Classification(OperationType.BridgeIn, needsReview: false, bridge.Protocol, flows);
+            return new Classification(OperationType.BridgeIn, Hidden: false, bridge.Protocol, flows);
 
-        return new Classification(OperationType.Deposit, needsReview: false, primary, flows);
+        return new Classification(OperationType.Deposit, Hidden: false, primary, flows);
     }
 
     /// <summary>

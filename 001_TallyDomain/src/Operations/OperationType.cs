@@ -18,4 +18,8 @@ public enum OperationType
     ContractCall,
     Spam,
     Unknown,
+    /// <summary>
+    /// A type a provider forces on a transaction it could not read; hidden like a failed call.
+    /// </summary>
+    Error,
 }

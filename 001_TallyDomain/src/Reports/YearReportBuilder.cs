@@ -100,7 +100,7 @@ public static class YearReportBuilder
     /// of the staked position, and any surplus is reclassified as a staking reward. The
     /// added flows are appended after the original ones.
     /// </summary>
-    public static List<LedgerFlow> WithExternalStaking(IEnumerable<LedgerFlow> flows)
+    public static List<LedgerFlow> WithExternalStaking(this IEnumerable<LedgerFlow> flows)
     {
         // Materialized once, so the caller's sequence is read only one time and the created flows
         // can be appended to the same list.

@@ -16,9 +16,9 @@ public static class EtherscanRecords
     {
         var kind = list switch
         {
-            EtherscanList.Normal => RawRecordKind.NormalTransaction,
-            EtherscanList.Internal => RawRecordKind.InternalTransaction,
-            _ => RawRecordKind.TokenTransfer,
+            EtherscanList.Normal => RawRecordKind.Normal,
+            EtherscanList.Internal => RawRecordKind.Internal,
+            _ => RawRecordKind.Token,
         };
         var occurrences = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var row in rows)
@@ -28,10 +28,10 @@ public static class EtherscanRecords
             var hash = Text(row, "hash").ToLowerInvariant();
             var baseIdentity = kind switch
             {
-                RawRecordKind.NormalTransaction => "n|" + hash,
+                RawRecordKind.Normal => "n|" + hash,
                 // A frame repeating one path is identical in every field the provider reports
                 // (the value too): the occurrence count is what tells the repeats apart.
-                RawRecordKind.InternalTransaction => $"i|{hash}|{Text(row, "traceId")}"
+                RawRecordKind.Internal => $"i|{hash}|{Text(row, "traceId")}"
                     + $"|{Address(row, "from")}|{Address(row, "to")}|{Text(row, "value")}",
                 _ => $"t|{hash}|{Address(row, "contractAddress")}|{Address(row, "from")}"
                     + $"|{Address(row, "to")}|{Text(row, "value")}|{Text(row, "logIndex")}",
@@ -89,7 +89,7 @@ public static class EtherscanRecords
 
         // When more than one normal row is given, from, to, method and reverted come from the last
         // one, while fee and value legs are added for each.
-        foreach (var (_, row) in items.Where(item => item.Kind == RawRecordKind.NormalTransaction))
+        foreach (var (_, row) in items.Where(item => item.Kind == RawRecordKind.Normal))
         {
             from = Address(row, "from");
             to = Address(row, "to");
@@ -105,27 +105,27 @@ public static class EtherscanRecords
                 nativeDecimals, from, null, LegKind.Fee);
             if (!reverted)
             {
-                EvmRecords.AddLeg(legs, "native", Integer(row, "value"), nativeDecimals, from, to, LegKind.Principal);
+                EvmRecords.AddLeg(legs, "native", Integer(row, "value"), nativeDecimals, from, to, LegKind.Transfer);
             }
         }
 
         // A failed transaction moves nothing but its fee (the state changes its traces record were undone).
         if (!reverted)
         {
-            foreach (var (kind, row) in items.Where(item => item.Kind is RawRecordKind.InternalTransaction
-                                                                      or RawRecordKind.TokenTransfer))
+            foreach (var (kind, row) in items.Where(item => item.Kind is RawRecordKind.Internal
+                                                                      or RawRecordKind.Token))
             {
                 // A failed internal frame moves nothing. Its row is skipped without falling
                 // through to the token branch, which only takes token rows.
-                if (kind == RawRecordKind.InternalTransaction && Text(row, "isError") != "1")
+                if (kind == RawRecordKind.Internal && Text(row, "isError") != "1")
                 {
                     EvmRecords.AddLeg(legs, "native", Integer(row, "value"), nativeDecimals,
-                        Address(row, "from"), Address(row, "to"), LegKind.Principal);
+                        Address(row, "from"), Address(row, "to"), LegKind.Transfer);
                 }
-                else if (kind == RawRecordKind.TokenTransfer)
+                else if (kind == RawRecordKind.Token)
                 {
                     EvmRecords.AddLeg(legs, Address(row, "contractAddress"), Integer(row, "value"),
-                        Decimals(row), Address(row, "from"), Address(row, "to"), LegKind.Principal);
+                        Decimals(row), Address(row, "from"), Address(row, "to"), LegKind.Transfer);
                 }
             }
         }

@@ -46,9 +46,9 @@ public static class EvmRecords
         {
             var kind = Text(transfer, "category") switch
             {
-                "external" => RawRecordKind.ExternalTransfer,
-                "internal" => RawRecordKind.InternalTransfer,
-                _ => RawRecordKind.TokenTransfer
+                "external" => RawRecordKind.Normal,
+                "internal" => RawRecordKind.Internal,
+                _ => RawRecordKind.Token
             };
             // The hash is lowercased so records from both sources match on the same key.
             yield return new(
@@ -90,7 +90,7 @@ public static class EvmRecords
         var suffix = time.ToString("yyyyMMddHHmm", CultureInfo.InvariantCulture) + "-" + account[^8..];
         var payload = System.Text.Json.JsonSerializer.Serialize(new { account, hub, amount = wei.ToString(CultureInfo.InvariantCulture) });
         // Block is always 0 for synthetic reward records.
-        return new("reward:" + hub + ":" + suffix, 0, time, RawRecordKind.RewardWithdrawal, RewardFingerprint(account, hub) + suffix, payload);
+        return new("reward:" + hub + ":" + suffix, 0, time, RawRecordKind.Reward, RewardFingerprint(account, hub) + suffix, payload);
     }
 
     /// <summary>The time-independent prefix of a reward record's identity.</summary>
@@ -121,7 +121,7 @@ public static class EvmRecords
     {
         // Only external transfers and receipts carry call data. An external transfer that is not
         // in the block explorer's shape yields null.
-        if (kind is not (RawRecordKind.ExternalTransfer or RawRecordKind.Receipt)) return null;
+        if (kind is not (RawRecordKind.Normal or RawRecordKind.Receipt)) return null;
         using var document = JsonDocument.Parse(payload); var root = document.RootElement;
         if (kind == RawRecordKind.Receipt)
         {
@@ -154,7 +154,7 @@ public static class EvmRecords
         IEnumerable<(RawRecordKind Kind, string Payload)> records, int nativeDecimals)
     {
         var rows = records.ToList();
-        var reward = rows.FirstOrDefault(record => record.Kind == RawRecordKind.RewardWithdrawal);
+        var reward = rows.FirstOrDefault(record => record.Kind == RawRecordKind.Reward);
         // A reward record short-circuits all other records of the transaction and yields a single
         // native leg.
         if (reward.Payload is not null)
@@ -165,11 +165,11 @@ public static class EvmRecords
             var wei = RewardAmount(reward.Payload);
             var legs = new List<Leg>();
             var hub = root.GetProperty("hub").GetString();
-            // The sign of the stored amount decides direction. A positive amount has the hub as
-            // recipient, and a non-positive amount has the hub as sender, with the absolute value
-            // used as the amount.
-            AddLeg(legs, "native", BigInteger.Abs(wei), nativeDecimals, wei > 0 ? null : hub, wei > 0 ? hub : null, LegKind.Value);
-            return new(chain, hash, time, account, hub, "reward", false, legs, null, OperationType.ValidatorReward);
+            // The sign of the stored amount decides direction. A positive amount flows from the hub
+            // to the account, and a negative one from the account to the hub, with the absolute
+            // value used as the amount.
+            AddLeg(legs, "native", BigInteger.Abs(wei), nativeDecimals, wei > 0 ? hub : account, wei > 0 ? account : hub, LegKind.Transfer);
+            return new(chain, hash, time, account, hub, "reward", false, legs, null, OperationType.StakingReward);
         }
 
         // Every parsed document is disposed in the finally block, including when reading throws.
@@ -186,8 +186,8 @@ public static class EvmRecords
             var sonic = EtherscanRecords.Read(etherscanRecords.Select(item => (item.Kind, item.Document.RootElement)), nativeDecimals);
             // Values from the indexing service win, and block explorer values only fill gaps. A
             // failure flag from either source marks the transaction failed.
-            return new(chain, hash, time, alchemy.Initiator ?? sonic.Initiator, alchemy.Counterparty ?? sonic.Counterparty,
-                alchemy.Function ?? sonic.Function, alchemy.ReceiptFailed || sonic.ReceiptFailed, Merge(alchemy.Legs, sonic.Legs));
+            return new(chain, hash, time, alchemy.Initiator ?? sonic.From, alchemy.Counterparty ?? sonic.To,
+                alchemy.Function ?? sonic.Method, alchemy.ReceiptFailed || sonic.Reverted, Merge(alchemy.Legs, sonic.Legs));
         }
         finally { foreach (var item in parsed) item.Document.Dispose(); }
     }
@@ -242,13 +242,13 @@ public static class EvmRecords
                 initiator, null, LegKind.Fee);
         }
 
-        foreach (var (kind, payload) in list.Where(record => record.Kind is RawRecordKind.ExternalTransfer or RawRecordKind.InternalTransfer or RawRecordKind.TokenTransfer))
+        foreach (var (kind, payload) in list.Where(record => record.Kind is RawRecordKind.Normal or RawRecordKind.Internal or RawRecordKind.Token))
         {
             using var document = JsonDocument.Parse(payload);
             var root = document.RootElement;
             var from = Address(root, "from");
             var to = Address(root, "to");
-            if (kind == RawRecordKind.ExternalTransfer)
+            if (kind == RawRecordKind.Normal)
             {
                 // Receipt addresses take priority, and an external transfer fills initiator and
                 // counterparty only where no receipt set them.
@@ -260,17 +260,17 @@ public static class EvmRecords
             if (failed) continue;
             var value = root.TryGetProperty("rawContract", out var contract) ? Text(contract, "value") : null;
             var raw = AlchemyClient.Hex(value);
-            if (kind == RawRecordKind.TokenTransfer)
-                AddLeg(legs, Contract(root), raw, Decimals(root) ?? FallbackDecimals, from, to, LegKind.Value);
+            if (kind == RawRecordKind.Token)
+                AddLeg(legs, Contract(root), raw, Decimals(root) ?? FallbackDecimals, from, to, LegKind.Transfer);
             else
-                AddLeg(legs, "native", raw, nativeDecimals, from, to, LegKind.Value);
+                AddLeg(legs, "native", raw, nativeDecimals, from, to, LegKind.Transfer);
         }
 
         return (initiator, counterparty, function, failed, legs);
     }
 
     /// <summary>Exact decimal from an integer base-unit string; null on malformed input.</summary>
-    public static decimal? ToAmount(string raw, int decimals)
+    public static decimal? ToAmount(this string raw, int decimals)
     {
         // NumberStyles.None rejects signs, spaces and hex, so negative or malformed raw text
         // returns null.

@@ -15,24 +15,24 @@ public static class SolanaRecords
 {
     public const int NativeDecimals = 9;
 
-    public static string Signature(JsonElement transaction) => transaction.GetProperty("transaction").GetProperty("signatures")[0].GetString()!;
+    public static string Signature(this JsonElement transaction) => transaction.GetProperty("transaction").GetProperty("signatures")[0].GetString()!;
 
     /// <summary>
     /// Returns 0 when the slot is absent.
     /// </summary>
-    public static long Slot(JsonElement transaction) => transaction.TryGetProperty("slot", out var value) ? value.GetInt64() : 0;
+    public static long Slot(this JsonElement transaction) => transaction.TryGetProperty("slot", out var value) ? value.GetInt64() : 0;
 
-    public static ChainRecord ToRecord(JsonElement transaction)
+    public static ChainRecord ToRecord(this JsonElement transaction)
     {
         var signature = Signature(transaction);
         // A missing or null blockTime falls back to the Unix epoch instead of failing.
         var time = transaction.TryGetProperty("blockTime", out var value) && value.ValueKind == JsonValueKind.Number ? DateTime.UnixEpoch.AddSeconds(value.GetInt64()) : DateTime.UnixEpoch;
-        return new(signature, Slot(transaction), time, RawRecordKind.Signature, $"s|{signature}", transaction.GetRawText());
+        return new(signature, Slot(transaction), time, RawRecordKind.Normal, $"s|{signature}", transaction.GetRawText());
     }
 
     public static string RewardHash(string stakeAccount, long epoch) => $"reward:{stakeAccount}:{epoch}";
 
-    public static ChainRecord ToRecord(InflationReward reward, DateTime time)
+    public static ChainRecord ToRecord(this InflationReward reward, DateTime time)
     {
         var raw = System.Text.Json.JsonSerializer.Serialize(new { stakeAccount = reward.Address, epoch = reward.Epoch, amount = reward.Lamports, postBalance = reward.PostBalance,
             effectiveSlot = reward.EffectiveSlot, commission = reward.Commission });
@@ -43,13 +43,13 @@ public static class SolanaRecords
     /// Pre and post balances are both scanned so a mint that appears on only one side is still
     /// listed; decimals come from the first entry seen per mint.
     /// </summary>
-    public static IEnumerable<TokenInfo> Tokens(IEnumerable<JsonElement> transactions) =>
+    public static IEnumerable<TokenInfo> Tokens(this IEnumerable<JsonElement> transactions) =>
         transactions.SelectMany(transaction => TokenBalances(transaction, "preTokenBalances").Concat(TokenBalances(transaction, "postTokenBalances")))
             .Where(balance => balance.Mint is not null)
             .GroupBy(balance => balance.Mint!)
             .Select(group => new TokenInfo(group.Key, null, null, group.First().Decimals));
 
-    public static IEnumerable<string> StakeAccounts(JsonElement transaction)
+    public static IEnumerable<string> StakeAccounts(this JsonElement transaction)
     {
         // Searches inner instructions too, so stake actions reached through another program are
         // still found.
@@ -81,11 +81,11 @@ public static class SolanaRecords
             var normalized = EvmRecords.ToAmount(amount.ToString(CultureInfo.InvariantCulture), NativeDecimals).GetValueOrDefault();
             var stake = value.GetProperty("stakeAccount").GetString()!;
             return new(chain, hash, time, null, "Stake11111111111111111111111111111111111111", "reward", false,
-                [new("native", normalized, null, stake, LegKind.Inflow)], null, OperationType.Staking);
+                [new("native", normalized, null, stake, LegKind.Transfer)], null, OperationType.StakingReward);
         }
         // Without a reward record, exactly one signature record is required; none or several
         // throws.
-        var subject = all.Single(record => record.Kind == RawRecordKind.Signature).Raw!;
+        var subject = all.Single(record => record.Kind == RawRecordKind.Normal).Raw!;
         using var document2 = JsonDocument.Parse(subject);
         var transaction = document2.RootElement;
         var meta = transaction.GetProperty("meta");
@@ -142,9 +142,9 @@ public static class SolanaRecords
         // Skips amounts that ToAmount cannot convert or that round to zero, so dust below the
         // precision never becomes a leg.
         if (amount is not > 0) return;
-        // Both directions use LegKind.Inflow; the sign only decides whether the account goes in
+        // Both directions use LegKind.Transfer; the sign only decides whether the account goes in
         // the receiving or the sending slot.
-        legs.Add(raw > 0 ? new(asset, amount!.Value, null, account, LegKind.Inflow) : new(asset, amount!.Value, account, null, LegKind.Inflow));
+        legs.Add(raw > 0 ? new(asset, amount!.Value, null, account, LegKind.Transfer) : new(asset, amount!.Value, account, null, LegKind.Transfer));
     }
 
     private sealed record TokenBalance(string? Owner, string? Mint, BigInteger Raw, int Decimals);

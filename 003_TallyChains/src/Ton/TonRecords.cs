@@ -23,7 +23,7 @@ public static class TonRecords
             : DateTime.UnixEpoch;
         // The "e|" prefix keeps envelope fingerprints apart from reward fingerprints, which start
         // with "r|".
-        return new ChainRecord(id, TonApiClient.Lt(tonEvent), time, RawRecordKind.Envelope, "e|" + id,
+        return new ChainRecord(id, TonApiClient.Lt(tonEvent), time, RawRecordKind.Normal, "e|" + id,
             tonEvent.GetRawText());
     }
 
@@ -46,7 +46,7 @@ public static class TonRecords
             "reward:" + pool + ":" + id,
             0,
             time,
-            RawRecordKind.Lending,
+            RawRecordKind.Reward,
             RewardFingerprint(account, pool) + id,
             payload);
     }
@@ -105,7 +105,7 @@ public static class TonRecords
         var all = records.ToList();
         // A reward record takes priority: when any Lending record is present, the envelope is
         // never read and the facts come only from the reward payload.
-        var reward = all.FirstOrDefault(record => record.Kind == RawRecordKind.Lending);
+        var reward = all.FirstOrDefault(record => record.Kind == RawRecordKind.Reward);
         if (reward.Payload is not null)
         {
             using var rewardDocument = JsonDocument.Parse(reward.Payload);
@@ -120,7 +120,7 @@ public static class TonRecords
             // The sign of the stored amount picks the direction: a positive reward flows from the
             // pool to the account, while zero or a negative amount flows from the account to the
             // pool. Zero then adds no leg, because AddLeg drops non-positive amounts.
-            AddLeg(rewards, "native", amount, NativeDecimals, amount > 0 ? null : pool, amount > 0 ? pool : null);
+            AddLeg(rewards, "native", amount, NativeDecimals, amount > 0 ? pool : account, amount > 0 ? account : pool);
             return new TransactionFacts(
                 chain,
                 hash,
@@ -131,11 +131,11 @@ public static class TonRecords
                 false,
                 rewards,
                 null,
-                OperationType.StakeReward);
+                OperationType.StakingReward);
         }
         // Single throws unless exactly one envelope record is present, so a transaction without a
         // reward needs its event stored once.
-        using var document = JsonDocument.Parse(all.Single(record => record.Kind == RawRecordKind.Envelope).Payload!);
+        using var document = JsonDocument.Parse(all.Single(record => record.Kind == RawRecordKind.Normal).Payload!);
         var tonEvent = document.RootElement;
         var wallet = Account(tonEvent);
         var scam = tonEvent.TryGetProperty("is_scam", out var isScam) && isScam.ValueKind == JsonValueKind.True;
@@ -220,21 +220,21 @@ public static class TonRecords
                 case "DepositStake":
                     AddLeg(legs, "native", TonApiClient.Integer(detail, "amount"), NativeDecimals,
                         TonApiClient.Address(detail, "staker"), TonApiClient.Address(detail, "pool"));
-                    operation ??= OperationType.StakeDeposit;
+                    operation ??= OperationType.Stake;
                     counterparty ??= TonApiClient.Address(detail, "pool");
                     program ??= Title(TonApiClient.Text(detail, "implementation"));
                     break;
                 case "WithdrawStakeRequest":
                     // A withdrawal request moves no funds, so it only sets the operation and
                     // counterparty and adds no leg.
-                    operation ??= OperationType.StakeWithdrawRequest;
+                    operation ??= OperationType.Unstake;
                     counterparty ??= TonApiClient.Address(detail, "pool");
                     program ??= Title(TonApiClient.Text(detail, "implementation"));
                     break;
                 case "WithdrawStake":
                     AddLeg(legs, "native", TonApiClient.Integer(detail, "amount"), NativeDecimals,
                         TonApiClient.Address(detail, "pool"), TonApiClient.Address(detail, "staker"));
-                    operation ??= OperationType.StakeWithdraw;
+                    operation ??= OperationType.Withdraw;
                     counterparty ??= TonApiClient.Address(detail, "pool");
                     program ??= Title(TonApiClient.Text(detail, "implementation"));
                     break;
@@ -269,7 +269,7 @@ public static class TonRecords
         var amount = EvmRecords.ToAmount(BigInteger.Abs(raw).ToString(CultureInfo.InvariantCulture), decimals);
         if (asset is not null && amount.HasValue && amount.Value > 0)
         {
-            legs.Add(new Leg(asset, amount.Value, from, to, LegKind.Movement));
+            legs.Add(new Leg(asset, amount.Value, from, to, LegKind.Transfer));
         }
     }
 

@@ -88,7 +88,7 @@ public class OperationLinksController : ControllerBase
 		// one confirmed link; any link on this exact pair, whatever its status, is replaced too so
 		// a dismissed one does not remain beside the new one.
 		var existing = await _db.OperationLinks
-			.Where(link => link.Status == LinkStatus.Confirmed
+			.Where(link => link.Status == LinkStatus.Active
 				&& (link.OutOperationId == outOperation.Id || link.InOperationId == inOperation.Id)
 				|| (link.OutOperationId == outOperation.Id && link.InOperationId == inOperation.Id))
 			.ToListAsync(cancellationToken);
@@ -103,7 +103,7 @@ public class OperationLinksController : ControllerBase
 			OutOperationId = outOperation.Id,
 			InOperationId = inOperation.Id,
 			Method = LinkMethod.Manual,
-			Status = LinkStatus.Confirmed,
+			Status = LinkStatus.Active,
 			Confidence = 1,
 			CreatedAt = DateTime.UtcNow,
 		});
@@ -129,7 +129,7 @@ public class OperationLinksController : ControllerBase
 		if (link.Method == LinkMethod.Manual)
 			_db.OperationLinks.Remove(link);
 		else
-			link.Status = LinkStatus.Dismissed;
+			link.Status = LinkStatus.Rejected;
 
 		await _db.SaveChangesAsync(cancellationToken);
 		await _links.ApplyTypesAsync(new[] { link.OutOperationId, link.InOperationId }, cancellationToken);

@@ -90,7 +90,7 @@ public class OperationsController : ControllerBase
     {
         List<long> ids = operations.Select(operation => operation.Id).ToList();
         List<OperationLink> links = await db.OperationLinks.AsNoTracking()
-            .Where(link => link.Status == OperationLink.Statuses.Accepted
+            .Where(link => link.Status == LinkStatus.Active
                 && (ids.Contains(link.OutOperationId) || ids.Contains(link.InOperationId)))
             .ToListAsync(cancellationToken);
         // When no link is accepted, the second load is skipped and every Link stays null.
@@ -257,7 +257,7 @@ public class OperationsController : ControllerBase
     /// <summary>Failed, approval-only and dust operations are hidden by default.</summary>
     private static bool DefaultHidden(Operation operation) =>
         operation.Failed ||
-        operation.DetectedType is OperationType.ApprovalOnly or OperationType.Dust;
+        operation.DetectedType is OperationType.ContractCall or OperationType.Spam;
 
     private static DateOnly? ParseDate(string? value)
     {

@@ -10,14 +10,21 @@ namespace Tally.Server.Jobs;
 /// gate here is sufficient; remote access, once authentication lands, should replace
 /// this with an authorized operator policy.
 /// </summary>
+/// <remarks>
+/// Shared hosting exposes the app through Cloudflare, so every request has a remote loopback
+/// address. Cloudflare always adds these headers, and the service still listens locally on VPS:
+/// the two conditions separate real local visits from proxied public ones.
+/// </remarks>
 public sealed class LocalDashboardAuthorizationFilter: IDashboardAuthorizationFilter {
     /// <summary>
     /// The connection's local address stands in as the host, so a client connecting from the same
     /// address it connected to counts as local.
     /// </summary>
     public bool Authorize(DashboardContext context) {
-        var connection = context.GetHttpContext().Connection;
-        return IsLocal(connection.RemoteIpAddress?.ToString(), connection.LocalIpAddress?.ToString() ?? "");
+        var httpContext = context.GetHttpContext();
+        var connection = httpContext.Connection;
+        return IsLocal(connection.RemoteIpAddress?.ToString(), connection.LocalIpAddress?.ToString() ?? "")
+            && !httpContext.Request.Headers.ContainsKey("CF-Connecting-IP");
     }
 
     public static bool IsLocal(string? remoteIpAddress, string requestHost) {

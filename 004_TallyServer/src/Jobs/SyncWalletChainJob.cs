@@ -29,7 +29,7 @@ public class SyncWalletChainJob(TallyDbContext _db, IServiceProvider _services, 
             var result = ChainCatalog.Get(chain).Family switch
             {
                 ChainFamily.Solana => await _services.GetRequiredService<SolanaSyncService>().SyncAsync(walletChainId, cancellationToken),
-                ChainFamily.TonLayer => await _services.GetRequiredService<TonSyncService>().SyncAsync(walletChainId, cancellationToken),
+                ChainFamily.Ton => await _services.GetRequiredService<TonSyncService>().SyncAsync(walletChainId, cancellationToken),
                 _ => await _services.GetRequiredService<EvmSyncService>().SyncAsync(walletChainId, cancellationToken)
             };
 

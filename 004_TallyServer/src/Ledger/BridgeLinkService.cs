@@ -2,34 +2,31 @@ using System.Net.Http.Json;
 using Microsoft.EntityFrameworkCore;
 using Tally.Chains;
 using Tally.Chains.Bridges;
-using Tally.Chains.EvmTrace;
 using Tally.Data;
 using Tally.Domain;
 using Tally.Domain.Chains;
 using Tally.Domain.Operations;
 using Tally.Domain.Prices;
-using Tally.Server.Ledger.Api;
-using Tally.Server.Prices;
 using Tally.Server.Settings;
 
 namespace Tally.Server.Ledger;
 
 public partial class BridgeLinkService(TallyDbContext _db, ISettings _settings, IHttpClientFactory _httpClientFactory, ILogger<BridgeLinkService> _logger)
 {
-    private static readonly OperationType[] _outTypes = [OperationType.Transfer];
+    private static readonly OperationType[] _outTypes = [OperationType.BridgeOut];
     /// <summary>
     /// Unknown operations are also considered as incoming sides. Linking one as incoming lets
     /// EffectiveType turn it into Receive.
     /// </summary>
-    private static readonly OperationType[] _inTypes = [OperationType.Receive, OperationType.Unknown];
+    private static readonly OperationType[] _inTypes = [OperationType.BridgeIn, OperationType.Unknown];
 
     public async Task<LinkResult> LinkAsync(CancellationToken cancellationToken)
     {
         var links = await _db.OperationLinks.AsNoTracking().ToListAsync(cancellationToken);
         // Only automatic links count as taken. A rejected link does not take either side; it
         // blocks just that exact pair (see the set below).
-        var linkedOut = links.Where(link => link.Status == LinkStatus.Auto).Select(link => link.OutOperationId).ToHashSet();
-        var linkedIn = links.Where(link => link.Status == LinkStatus.Auto).Select(link => link.InOperationId).ToHashSet();
+        var linkedOut = links.Where(link => link.Status == LinkStatus.Active).Select(link => link.OutOperationId).ToHashSet();
+        var linkedIn = links.Where(link => link.Status == LinkStatus.Active).Select(link => link.InOperationId).ToHashSet();
         var rejected = links.Where(link => link.Status == LinkStatus.Rejected).Select(link => (link.OutOperationId, link.InOperationId)).ToHashSet();
 
         var outs = await SidesAsync(_outTypes, linkedOut, true, cancellationToken);
@@ -73,7 +70,7 @@ public partial class BridgeLinkService(TallyDbContext _db, ISettings _settings, 
                 created.Add(new OperationLink
                 {
                     OutOperationId = outSide.Side.OperationId, InOperationId = target, Method = LinkMethod.Api,
-                    Status = LinkStatus.Auto, Confidence = 1, CreatedAt = DateTime.UtcNow,
+                    Status = LinkStatus.Active, Confidence = 1, CreatedAt = DateTime.UtcNow,
                 });
                 // Marking the target as linked stops a second outgoing side from claiming it in
                 // this loop. It also drops the target from the heuristic candidates.
@@ -95,7 +92,7 @@ public partial class BridgeLinkService(TallyDbContext _db, ISettings _settings, 
             created.Add(new OperationLink
             {
                 OutOperationId = match.OutOperationId, InOperationId = match.InOperationId, Method = LinkMethod.Heuristic,
-                Status = LinkStatus.Auto, Confidence = match.Confidence, CreatedAt = DateTime.UtcNow,
+                Status = LinkStatus.Active, Confidence = match.Confidence, CreatedAt = DateTime.UtcNow,
             });
         }
 
@@ -122,7 +119,7 @@ public partial class BridgeLinkService(TallyDbContext _db, ISettings _settings, 
         // not by operation id.
         var corrected = (await _db.OperationOverrides.Where(item => item.Type != null).Select(item => new { item.Chain, item.Hash }).ToListAsync(cancellationToken))
             .Select(item => (item.Chain, item.Hash)).ToHashSet();
-        var links = await _db.OperationLinks.Where(link => link.Status == LinkStatus.Auto && (operationIds.Contains(link.OutOperationId) || operationIds.Contains(link.InOperationId)))
+        var links = await _db.OperationLinks.Where(link => link.Status == LinkStatus.Active && (operationIds.Contains(link.OutOperationId) || operationIds.Contains(link.InOperationId)))
             .ToListAsync(cancellationToken);
 
         foreach (var operation in operations.Where(operation => !corrected.Contains((operation.Chain, operation.Hash))))
@@ -141,8 +138,8 @@ public partial class BridgeLinkService(TallyDbContext _db, ISettings _settings, 
     /// </summary>
     public static OperationType EffectiveType(OperationType detected, bool linkedAsIn, bool linkedAsOut) => (detected, linkedAsIn, linkedAsOut) switch
     {
-        (OperationType.Unknown, true, _) => OperationType.Receive,
-        (OperationType.Send, _, true) => OperationType.Transfer,
+        (OperationType.Unknown, true, _) => OperationType.BridgeIn,
+        (OperationType.Withdrawal, _, true) => OperationType.BridgeOut,
         _ => detected,
     };
 }

@@ -72,11 +72,11 @@ public static class ContractLabelSeed
                     Address = entry.Address,
                     Protocol = entry.Protocol,
                     Kind = entry.Kind,
-                    Source = LabelSource.Catalog
+                    Source = LabelSource.Seed
                 });
                 added++;
             }
-            else if (row.Source == LabelSource.Catalog &&
+            else if (row.Source == LabelSource.Seed &&
                      (row.Protocol != entry.Protocol || row.Kind != entry.Kind))
             {
                 row.Protocol = entry.Protocol;

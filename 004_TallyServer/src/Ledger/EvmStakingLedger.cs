@@ -64,8 +64,8 @@ public class EvmStakingLedger
             .Include(transaction => transaction.Records)
             .Where(transaction => transaction.Chain == chain.Key &&
                                   transaction.Records.Any(record =>
-                                      record.Kind == RawRecordKind.InternalTransfer ||
-                                      record.Kind == RawRecordKind.CanonicalState))
+                                      record.Kind == RawRecordKind.Internal ||
+                                      record.Kind == RawRecordKind.Normal))
             .ToListAsync(cancellationToken);
 
         decimal principal = 0;
@@ -77,7 +77,7 @@ public class EvmStakingLedger
             // ignored.
             if (facts.Sender != address) continue;
 
-            foreach (var leg in facts.Legs.Where(leg => leg.Kind == LegKind.Movement && leg.Asset == "native"))
+            foreach (var leg in facts.Legs.Where(leg => leg.Kind == LegKind.Transfer && leg.Asset == "native"))
             {
                 if (leg.From == address && leg.To is not null && contracts.Contains(leg.To)) principal += leg.Amount;
                 else if (leg.From is not null && contracts.Contains(leg.From) && leg.To == address) principal -= leg.Amount;
@@ -96,7 +96,7 @@ public class EvmStakingLedger
         var prefix = EvmRecords.RewardFingerprint(address, hub);
         var gains = await _db.RawRecords
             .Where(record => record.RawTransaction.Chain == chain &&
-                             record.Kind == RawRecordKind.ProviderObservation &&
+                             record.Kind == RawRecordKind.Reward &&
                              record.Fingerprint.StartsWith(prefix))
             .Select(record => record.Payload)
             .ToListAsync(cancellationToken);

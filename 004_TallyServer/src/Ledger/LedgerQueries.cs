@@ -17,8 +17,8 @@ public class LedgerQueries(TallyDbContext _db, ISettings _settings) {
     /// even though it falls in no period itself. Spam-flagged movements stay in: a
     /// holding acquired before the collection was flagged is still held.
     /// </summary>
-    public async Task<List<LedgerFlow>> FlowsBeforeAsync(DateTime beforeUtc, long? walletId,
-        CancellationToken cancellationToken) {
+    public async Task<List<LedgerFlow>> FlowsBeforeAsync(DateTime beforeUtc, long? walletId = null,
+        CancellationToken cancellationToken = default) {
         IQueryable<Domain.Operations.OperationFlow> flows = _db.OperationFlows
             .Where(flow => flow.Operation.Time < beforeUtc);
         // A null wallet means all wallets.

@@ -59,7 +59,7 @@ public class SonicStakingService {
         // sender and target filtering happens below in memory.
         var records = await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.ToListAsync(
             System.Linq.Queryable.Select(
-                System.Linq.Queryable.Where(_db.RawRecords, record => record.RawTransaction.Chain == chain && (record.Kind == Tally.Domain.Raw.RawRecordKind.Event || record.Kind == Tally.Domain.Raw.RawRecordKind.TokenTransfer)),
+                System.Linq.Queryable.Where(_db.RawRecords, record => record.RawTransaction.Chain == chain && (record.Kind == Tally.Domain.Raw.RawRecordKind.Normal || record.Kind == Tally.Domain.Raw.RawRecordKind.Token)),
                 record => new { record.Kind, record.Payload }),
             cancellationToken);
         System.Collections.Generic.HashSet<System.Numerics.BigInteger> validators = new System.Collections.Generic.HashSet<System.Numerics.BigInteger>();

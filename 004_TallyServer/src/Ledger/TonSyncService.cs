@@ -167,7 +167,7 @@ public class TonSyncService
         // Nets native transfers sent by this wallet to and from each pool. Deposits add to the
         // pool's total and withdrawals subtract from it. Records sent by another address are
         // skipped.
-        foreach (var stored in raw.Where(item => item.Kind == RawRecordKind.Classification))
+        foreach (var stored in raw.Where(item => item.Kind == RawRecordKind.Normal))
         {
             var facts = TonRecords.ToFacts(chain, stored.Hash, stored.Time, [(stored.Kind, stored.Payload)]);
             if (facts.Sender != address) continue;
@@ -183,7 +183,7 @@ public class TonSyncService
         {
             var walletLt = positions.FirstOrDefault(position => position.Pool == pool)?.Value ?? BigInteger.Zero;
             var prefix = TonRecords.RewardFingerprint(address, pool);
-            var recorded = raw.Where(item => item.Kind == RawRecordKind.AssetUpdate && item.Fingerprint.StartsWith(prefix, StringComparison.Ordinal)).Aggregate(BigInteger.Zero, (sum, item) => sum + TonRecords.RewardAmount(item.Payload));
+            var recorded = raw.Where(item => item.Kind == RawRecordKind.Reward && item.Fingerprint.StartsWith(prefix, StringComparison.Ordinal)).Aggregate(BigInteger.Zero, (sum, item) => sum + TonRecords.RewardAmount(item.Payload));
             // Outflows are tracked in whole TON as decimals and scaled by 10^9 to nanotons, so 1.5
             // TON becomes 1500000000 before it is compared with the on-chain value.
             var external9 = new BigInteger(decimal.Round(external[pool] * 1_000_000_000m, 0));
