@@ -189,13 +189,13 @@ public class WalletCreateRequest
 	public string Address { get; set; }
 
 	// What to track it on (defaults to every chain of that family).
-	public List<string> Chains { get; set; }
+	public List<string>? Chains { get; set; }
 }
 
 public class WalletUpdateRequest
 {
 	public string Label { get; set; }
-	public List<WalletChainRequest> Chains { get; set; }
+	public List<WalletChainRequest>? Chains { get; set; }
 }
 
 public class WalletChainRequest
