@@ -77,7 +77,7 @@ public static class StandinServer
         {
             var day = DateTime.Parse(date, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
             return StepValue(data.GetProperty("usdEur"), day) is { } rate
-                ? Results.Json(new { amount = 1.0, @base = "USD", date, rates = new { EUR = rate } })
+                ? Results.Json(new { amount = 1.0, @base = "USD", date, rates = new Dictionary<string, decimal> { ["EUR"] = rate } })
                 : Results.NotFound(new { message = "not found" });
         });
         // LI.FI: a transfer's status by its sending transaction.
