@@ -223,6 +223,7 @@ public class JobTests(ServerFixture server)
     [Fact]
     public async Task Year_report_values_each_wallet_and_asset_in_eur_after_the_backfill()
     {
+        await server.IdleAsync();
         var report = await server.Admin.GetFromJsonAsync<JsonElement>("api/portfolio/report?year=2025");
         Assert.True(report.GetProperty("closingIsFinal").GetBoolean());
         Assert.Equal(0, report.GetProperty("pricesToFetch").GetInt32());
