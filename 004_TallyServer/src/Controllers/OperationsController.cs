@@ -254,7 +254,7 @@ public class OperationsController : ControllerBase
         return Accepted(new JobStartedDto { JobId = jobId });
     }
 
-    /// <summary>Failed, approval-only and dust operations are hidden by default.</summary>
+    /// <summary>Failed, contract-call and spam operations are hidden by default.</summary>
     private static bool DefaultHidden(Operation operation) =>
         operation.Failed ||
         operation.DetectedType is OperationType.ContractCall or OperationType.Spam;

@@ -16,7 +16,7 @@ public partial class BridgeLinkService(TallyDbContext _db, ISettings _settings, 
     private static readonly OperationType[] _outTypes = [OperationType.BridgeOut];
     /// <summary>
     /// Unknown operations are also considered as incoming sides. Linking one as incoming lets
-    /// EffectiveType turn it into Receive.
+    /// EffectiveType turn it into BridgeIn.
     /// </summary>
     private static readonly OperationType[] _inTypes = [OperationType.BridgeIn, OperationType.Unknown];
 
@@ -132,7 +132,7 @@ public partial class BridgeLinkService(TallyDbContext _db, ISettings _settings, 
     }
 
     /// <summary>
-    /// Unknown linked as incoming becomes Receive, and Send linked as outgoing becomes Transfer. If
+    /// Unknown linked as incoming becomes BridgeIn, and Withdrawal linked as outgoing becomes BridgeOut. If
     /// both rules could match, the Unknown rule is checked first. Every other combination keeps the
     /// detected type.
     /// </summary>
