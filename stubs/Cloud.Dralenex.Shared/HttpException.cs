@@ -27,9 +27,8 @@ namespace Cloud.Dralenex.Shared.Web.Middlewares
                 {
                     await next(context);
                 }
-                catch (Exception exception) when (!context.Response.HasStarted && (exception as HttpException ?? map(exception)) is not null)
+                catch (Exception exception) when (!context.Response.HasStarted && (exception as HttpException ?? map(exception)) is { } error)
                 {
-                    var error = exception as HttpException ?? map(exception)!;
                     context.Response.Clear();
                     context.Response.StatusCode = error.StatusCode;
                     context.Response.ContentType = "text/plain; charset=utf-8";
