@@ -54,10 +54,7 @@ public abstract class SelfHostedUpdaterServiceBase(string manifestUri, decimal c
             File.Copy(file, target, true);
         }
         _logger.Info("{Service}: version {Version} installed in {Folder}, restarting.", serviceName, version, installFolder);
-        Restart();
+        Environment.Exit(1);
         return Task.CompletedTask;
     }
-
-    /// <summary>Ends the process with a non-zero code, so the service manager starts it again.</summary>
-    protected virtual void Restart() => Environment.Exit(1);
 }

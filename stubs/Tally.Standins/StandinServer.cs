@@ -48,7 +48,7 @@ public static class StandinServer
         app.MapPost("/oauth/token", (HttpRequest request, string? sub, bool? admin) =>
         {
             var claims = new List<Claim> { new("sub", sub ?? "tester"), new("name", sub ?? "tester") };
-            if (admin ?? true) claims.Add(new Claim("application/role", "administrator"));
+            if (admin == true) claims.Add(new Claim("application/role", "administrator"));
             var token = new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
             {
                 Issuer = Self(request),

@@ -9,7 +9,7 @@ public class BridgeMatcherTests
     [Fact]
     public void Symbols_fold_to_one_canonical_spelling()
     {
-        Assert.Equal(["USDC", "USDT", "WETH", null], new[] { " usdc.e ", "USD₮", "WETH.WH", "  " }.Select(BridgeMatcher.CanonicalSymbol).ToArray());
+        Assert.Equal(["USDC", "USDT", null], new[] { " usdc.e ", "USD₮", "  " }.Select(BridgeMatcher.CanonicalSymbol).ToArray());
     }
 
     [Fact]

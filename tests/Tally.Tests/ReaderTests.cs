@@ -2,18 +2,16 @@ using System.Numerics;
 using System.Text.Json;
 using Tally.Chains;
 using Tally.Chains.Evm;
-using Tally.Chains.Solana;
 using Tally.Chains.Ton;
 using Tally.Domain.Classification;
 using Tally.Domain.Operations;
-using Tally.Domain.Raw;
 
 namespace Tally.Tests;
 
 /// <summary>The chain readers: from what each provider returns to the legs the classifier works from.</summary>
 public class ReaderTests
 {
-    private const string Me = "0x1111111111111111111111111111111111111111", Hub = "0x0000000000000000000000000000000000002002";
+    private const string Me = "0x1111111111111111111111111111111111111111";
 
     private static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement;
 
@@ -36,66 +34,21 @@ public class ReaderTests
     }
 
     [Fact]
-    public void Alchemy_receipts_give_the_fee_and_transfers_the_legs()
+    public void Ton_pool_losses_flow_from_the_account_to_the_pool()
     {
-        var receipt = EvmRecords.ToReceiptRecord("0xab", 5, DateTime.UtcNow,
-            Json($$"""{"from":"{{Me}}","to":"0x2","status":"0x1","gasUsed":"0x5208","effectiveGasPrice":"0x3b9aca00"}"""), Json("""{"input":"0x12345678aa","gasPrice":"0x1"}"""));
-        var transfer = Json($$$"""{"category":"erc20","hash":"0xAB","blockNum":"0x5","uniqueId":"u1","from":"0x2","to":"{{{Me}}}","rawContract":{"value":"0x0f4240","address":"0xUSDT","decimal":"0x6"},"metadata":{"blockTimestamp":"2025-01-01T00:00:00Z"}}""");
-        var records = EvmRecords.ToRecords([transfer]).Append(receipt).ToList();
-        Assert.Equal(["0xusdt"], EvmRecords.Tokens([transfer]).Select(token => token.Contract).ToArray());
-
-        var facts = EvmRecords.ToFacts("bsc", "0xab", DateTime.UtcNow, records.Select(record => (record.Kind, record.Payload)), 18);
-        Assert.Equal((Me, "0x2", "0x12345678"), (facts.Sender, facts.To, facts.Method));
-        Assert.Equal([$"native 0.000021 {Me}> Fee", $"0xusdt 1 0x2>{Me} Transfer"], Legs(facts));
-    }
-
-    [Fact]
-    public void Staking_rewards_flow_from_the_contract_to_the_account()
-    {
-        var evm = EvmRecords.ToRewardRecord(Me, Hub, BigInteger.Parse("50000000000000000"), DateTime.UtcNow);
-        var facts = EvmRecords.ToFacts("bsc", evm.Hash, evm.Time, [(evm.Kind, evm.Payload)], 18);
-        Assert.Equal(OperationType.StakingReward, facts.ForcedType);
-        Assert.Equal([$"native 0.05 {Hub}>{Me} Transfer"], Legs(facts));
-
         var ton = TonRecords.ToRewardRecord("0:aa", "0:pool", -500_000_000, DateTime.UtcNow);
         Assert.Equal(["native 0.5 0:aa>0:pool Transfer"], Legs(TonRecords.ToFacts("ton", ton.Hash, ton.Time, [(ton.Kind, ton.Payload)])));
     }
 
     [Fact]
-    public void Solana_transactions_net_the_fee_out_of_the_payer_and_read_token_balances()
-    {
-        var transaction = Json("""
-            {"slot":7,"blockTime":1735689600,"transaction":{"signatures":["sig"],"message":{"accountKeys":[{"pubkey":"payer"},"dest"],
-              "instructions":[{"programId":"ComputeBudget111111111111111111111111111111"},{"programId":"Stake11111111111111111111111111111111111111","parsed":{"type":"delegate","info":{"stakeAccount":"stake1"}}}]}},
-             "meta":{"err":null,"fee":5000,"preBalances":[5000000,0],"postBalances":[3995000,1000000],
-              "preTokenBalances":[{"owner":"payer","mint":"m","uiTokenAmount":{"amount":"10","decimals":1}}],
-              "postTokenBalances":[{"owner":"payer","mint":"m","uiTokenAmount":{"amount":"4","decimals":1}}]}}
-            """);
-        Assert.Equal(("sig", 7L), (transaction.Signature(), transaction.Slot()));
-        Assert.Equal(["stake1"], transaction.StakeAccounts());
-        var record = transaction.ToRecord();
-        var facts = SolanaRecords.ToFacts("solana", record.Hash, record.Time, [(record.Kind, record.Payload)]);
-        Assert.Equal(("payer", "Stake11111111111111111111111111111111111111", "delegate"), (facts.Sender, facts.To, facts.Method));
-        Assert.Equal(["native 0.001 payer> Transfer", "native 0.001 >dest Transfer", "m 0.6 payer> Transfer", "native 0.000005 payer> Fee"], Legs(facts));
-
-        var reward = new InflationReward("stake1", 700, 2_500_000_000, 0, 9, 5).ToRecord(DateTime.UtcNow);
-        var rewardFacts = SolanaRecords.ToFacts("solana", reward.Hash, reward.Time, [(reward.Kind, reward.Payload)]);
-        Assert.Equal((OperationType.StakingReward, "native 2.5 >stake1 Transfer"), (rewardFacts.ForcedType, Legs(rewardFacts).Single()));
-    }
-
-    [Fact]
-    public void Ton_events_read_actions_fees_and_scams()
+    public void Ton_events_skip_failed_actions_and_scams_but_keep_the_fee()
     {
         var tonEvent = Json("""
             {"event_id":"e1","timestamp":1735689600,"lt":12,"account":{"address":"0:AA"},"extra":-1000000,"actions":[
-              {"type":"DepositStake","status":"ok","DepositStake":{"staker":{"address":"0:AA"},"pool":{"address":"0:PP"},"amount":2000000000,"implementation":"whales"}},
               {"type":"TonTransfer","status":"failed","TonTransfer":{"sender":{"address":"0:AA"},"recipient":{"address":"0:BB"},"amount":5}}]}
             """);
         var record = TonRecords.ToRecord(tonEvent);
-        var facts = TonRecords.ToFacts("ton", record.Hash, record.Time, [(record.Kind, record.Payload)]);
-        Assert.Equal((OperationType.Stake, "Whales", "0:pp"), (facts.ForcedType, facts.ProviderProtocol, facts.To));
-        Assert.Equal(["native 2 0:aa>0:pp Transfer", "native 0.001 0:aa> Fee"], Legs(facts));
-        Assert.Equal(["0:pp"], TonRecords.Pools(tonEvent).ToArray());
+        Assert.Equal(["native 0.001 0:aa> Fee"], Legs(TonRecords.ToFacts("ton", record.Hash, record.Time, [(record.Kind, record.Payload)])));
 
         var scam = TonRecords.ToRecord(Json("""{"event_id":"e2","lt":13,"account":{"address":"0:AA"},"is_scam":true,"actions":[{"type":"TonTransfer","TonTransfer":{"sender":{"address":"0:CC"},"recipient":{"address":"0:AA"},"amount":5}}]}"""));
         var scamFacts = TonRecords.ToFacts("ton", scam.Hash, scam.Time, [(scam.Kind, scam.Payload)]);

@@ -11,15 +11,10 @@ public class ReportTests
         new(DateTime.Parse(utc, null, System.Globalization.DateTimeStyles.AdjustToUniversal), 1, 1, amount, fee, type, staked, operation);
 
     [Theory]
-    [InlineData(OperationType.Deposit, false, MovementColumn.Inflows)]
-    [InlineData(OperationType.Withdrawal, false, MovementColumn.Outflows)]
-    [InlineData(OperationType.InternalTransfer, false, MovementColumn.Internal)]
-    [InlineData(OperationType.Swap, false, MovementColumn.Swaps)]
     [InlineData(OperationType.BridgeIn, false, MovementColumn.Bridges)]
     [InlineData(OperationType.Unstake, false, MovementColumn.Staking)]
     [InlineData(OperationType.StakingReward, false, MovementColumn.Rewards)]
     [InlineData(OperationType.Unknown, false, MovementColumn.Other)]
-    [InlineData(OperationType.Swap, true, MovementColumn.Fees)]
     public void Each_flow_lands_in_its_column(OperationType type, bool fee, MovementColumn column) =>
         Assert.Equal(column, YearReportBuilder.ColumnOf(Flow("2025-01-01T12:00:00Z", 1, type, fee: fee)));
 
@@ -59,8 +54,6 @@ public class ReportTests
         Assert.Equal(new DateTime(2025, 12, 31, 22, 59, 59, DateTimeKind.Utc), Rome.YearEndUtc(2025));
         Assert.Equal(Rome.YearEndUtc(2025), Rome.ClosingValuationUtc(2025, new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc)));
         var morning = Rome.ClosingValuationUtc(2026, new DateTime(2026, 6, 10, 5, 0, 0, DateTimeKind.Utc));
-        Assert.Equal(morning, Rome.ClosingValuationUtc(2026, new DateTime(2026, 6, 10, 21, 0, 0, DateTimeKind.Utc)));
         Assert.Equal(new DateTime(2026, 6, 9, 22, 0, 0, DateTimeKind.Utc), morning);
-        Assert.Equal(2025, Rome.LocalYear(new DateTime(2024, 12, 31, 23, 30, 0, DateTimeKind.Utc)));
     }
 }

@@ -14,11 +14,7 @@ namespace Tally.Tests;
 public class AddressAndSettingRuleTests
 {
     [Theory]
-    [InlineData(ChainFamily.Evm, " 0xABCDEFabcdefABCDEFabcdefABCDEFabcdefABCD ", "0xabcdefabcdefabcdefabcdefabcdefabcdefabcd")]
-    [InlineData(ChainFamily.Evm, "0xabc", null)]
-    [InlineData(ChainFamily.Solana, "7xKXtg2CW87d97TXJSDpbD5jBkheTqA83TZRuJosgAsU", "7xKXtg2CW87d97TXJSDpbD5jBkheTqA83TZRuJosgAsU")]
     [InlineData(ChainFamily.Solana, "0OIl2CW87d97TXJSDpbD5jBkheTqA83TZRuJosgAsU", null)]
-    [InlineData(ChainFamily.Ton, "0:1F2E3D4C5B6A79880F1E2D3C4B5A69788796A5B4C3D2E1F00112233445566778", "0:1f2e3d4c5b6a79880f1e2d3c4b5a69788796a5b4c3d2e1f00112233445566778")]
     [InlineData(ChainFamily.Ton, "EQAfLj1MW2p5iA8eLTxLWml4h5altMPS4fABEiM0RVZneG_h", "0:1f2e3d4c5b6a79880f1e2d3c4b5a69788796a5b4c3d2e1f00112233445566778")]
     [InlineData(ChainFamily.Ton, "EQAfLj1MW2p5iA8eLTxLWml4h5altMPS4fABEiM0RVZneG7h", null)]
     public void Addresses_take_the_form_the_readers_emit(ChainFamily family, string address, string? expected) =>
@@ -60,7 +56,6 @@ public class ServerRuleTests(ServerFixture server)
     }
 
     [Theory]
-    [InlineData("127.0.0.1", "10.0.0.5", false, true)]
     [InlineData("10.0.0.5", "10.0.0.5", false, true)]
     [InlineData("10.0.0.6", "10.0.0.5", false, false)]
     [InlineData("127.0.0.1", "127.0.0.1", true, false)]

@@ -1,3 +1,4 @@
+using Cloud.Dralenex.Shared.Web.Exceptions;
 using Microsoft.AspNetCore.Mvc;
 using Tally.Server.Ledger;
 
@@ -11,6 +12,7 @@ public class ReportsController(ReportService _reports, PriceService _prices) : C
     [HttpGet]
     public async Task<ActionResult<YearReportDto>> Year([FromQuery] int year, CancellationToken cancellationToken)
     {
+        if (year < 2000 || year > 2100) throw new HttpException(400, "Year out of range.");
         var now = DateTime.UtcNow;
         var report = await _reports.BuildAsync(year, now, cancellationToken);
         return YearReportDto.From(report, (await _prices.FindNeededAsync(now, cancellationToken)).Count);

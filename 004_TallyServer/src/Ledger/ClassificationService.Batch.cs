@@ -6,7 +6,6 @@ using Tally.Chains.Solana;
 using Tally.Chains.Ton;
 using Tally.Domain.Chains;
 using Tally.Domain.Classification;
-using Tally.Domain.Labels;
 using Tally.Domain.Operations;
 using Tally.Domain.Raw;
 
@@ -50,19 +49,6 @@ public partial class ClassificationService
                 owners.TryAdd(position.Address, position.WalletId);
 
             ClassificationContext context = await BuildContextAsync(chain, owners.Keys, cancellationToken);
-            // A wallet's TON pools are staking contracts to the classifier, labelled or not.
-            if (chain.Family == ChainFamily.Ton)
-            {
-                var contracts = new Dictionary<string, KnownContract>(context.Contracts, StringComparer.Ordinal);
-                foreach (var position in positions)
-                    contracts.TryAdd(position.Address, new KnownContract("Staking pool", ContractKind.Staking));
-                context = new ClassificationContext
-                {
-                    OwnedAddresses = context.OwnedAddresses, Contracts = contracts, SpamAssets = context.SpamAssets,
-                    IgnoredAssets = context.IgnoredAssets, WrappedNative = context.WrappedNative,
-                };
-            }
-
             var classified = new List<(RawTransaction Transaction, TransactionFacts Facts, Classification Result)>();
             foreach (RawTransaction transaction in group)
             {

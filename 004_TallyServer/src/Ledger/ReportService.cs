@@ -70,7 +70,7 @@ public class ReportService
         var balances = await _db.ChainBalances.Include(balance => balance.Wallet).Include(balance => balance.Asset)
             .AsNoTracking().ToListAsync(cancellationToken);
         var flows = await _ledger.FlowsBeforeAsync(DateTime.MaxValue, cancellationToken: cancellationToken);
-        var computed = YearReportBuilder.BalancesBefore(flows, DateTime.MaxValue);
+        var computed = YearReportBuilder.BalancesBefore(YearReportBuilder.WithExternalStaking(flows), DateTime.MaxValue);
 
         // Spam assets are left out of the reconciliation.
         return balances.Where(balance => !balance.Asset.IsSpam)
