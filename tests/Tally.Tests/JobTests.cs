@@ -289,6 +289,7 @@ public class JobTests(ServerFixture server)
         await server.IdleAsync();
         var spam = Find(await server.OperationsAsync("&chain=ton"), "ton", "2025-03-20");
         await UpdateAsync(new { isSpam = false });
+        await server.IdleAsync();
 
         // Another coin's price id prices the asset from its series; taking it away clears those prices.
         const string usdc = "solana:EPjFWdd5AufqSSqeM2qN1xzybapC8G4wEGGkZwyTDt1v";
