@@ -207,8 +207,7 @@ public class JobTests(ServerFixture server)
     [Fact]
     public async Task Operations_are_listed_by_period_wallet_chain_and_type()
     {
-        var wallets = await server.Admin.GetFromJsonAsync<JsonElement>("api/wallets");
-        var sonic = wallets.EnumerateArray().Single(wallet => wallet.GetProperty("label").GetString() == "Sonic").GetProperty("id").GetString();
+        var sonic = (await WalletAsync("Sonic")).GetProperty("id").GetString();
         var received = await server.Admin.GetFromJsonAsync<JsonElement>($"api/operations?year=2025&wallet={sonic}&type=deposit");
         Assert.Equal(["sonic"], received.EnumerateArray().Select(operation => operation.GetProperty("chain").GetString()).ToArray());
         var visible = await server.Admin.GetFromJsonAsync<JsonElement>("api/operations?year=2025&chain=bsc");

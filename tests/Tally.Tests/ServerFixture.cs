@@ -67,14 +67,9 @@ public sealed class ServerFixture : IAsyncLifetime
             (await Admin.PostAsJsonAsync("api/wallets", wallet)).EnsureSuccessStatusCode();
 
         // The syncs, links and price backfill run as background jobs; wait until they are done.
-        await WaitAsync(async () =>
-        {
-            var overview = await Admin.GetFromJsonAsync<JsonElement>("api/background-jobs");
-            var wallets = await Admin.GetFromJsonAsync<JsonElement>("api/wallets");
-            return overview.GetProperty("enqueued").GetInt64() == 0 && overview.GetProperty("processing").GetInt64() == 0
-                && wallets.EnumerateArray().SelectMany(item => item.GetProperty("chains").EnumerateArray())
-                    .All(chain => chain.GetProperty("lastSyncedAt").ValueKind != JsonValueKind.Null);
-        });
+        await WaitAsync(async () => await JobsDoneAsync()
+            && (await Admin.GetFromJsonAsync<JsonElement>("api/wallets")).EnumerateArray().SelectMany(item => item.GetProperty("chains").EnumerateArray())
+                .All(chain => chain.GetProperty("lastSyncedAt").ValueKind != JsonValueKind.Null));
     }
 
     /// <summary>A client signed in as <paramref name="subject"/>, with or without the administrator role.</summary>
@@ -100,11 +95,14 @@ public sealed class ServerFixture : IAsyncLifetime
     public async Task IdleAsync()
     {
         await Task.Delay(1000);
-        await WaitAsync(async () =>
-        {
-            var overview = await Admin.GetFromJsonAsync<JsonElement>("api/background-jobs");
-            return overview.GetProperty("enqueued").GetInt64() == 0 && overview.GetProperty("processing").GetInt64() == 0;
-        });
+        await WaitAsync(JobsDoneAsync);
+    }
+
+    /// <summary>True when no background job is queued or running.</summary>
+    private async Task<bool> JobsDoneAsync()
+    {
+        var overview = await Admin.GetFromJsonAsync<JsonElement>("api/background-jobs");
+        return overview.GetProperty("enqueued").GetInt64() == 0 && overview.GetProperty("processing").GetInt64() == 0;
     }
 
     /// <summary>The operations of 2025 and 2026, hidden ones included.</summary>
