@@ -4,9 +4,13 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Tally.Chains.Evm;
 using Tally.Data;
 using Tally.Domain.Labels;
+using Tally.Server.Ledger;
+using Tally.Server.Settings;
 
 namespace Tally.Tests;
 
@@ -107,6 +111,10 @@ public class JobTests(ServerFixture server)
         settings = (await server.Admin.GetFromJsonAsync<JsonElement>("api/settings")).EnumerateArray().ToDictionary(item => item.GetProperty("key").GetString()!);
         Assert.Equal("default", settings["chains.evm.confirmations"].GetProperty("source").GetString());
         Assert.Equal(12, settings["chains.evm.confirmations"].GetProperty("value").GetInt32());
+
+        // A number with neither an override nor a configured default reads as 0.
+        var unconfigured = ActivatorUtilities.CreateInstance<SettingsService>(server.Factory.Services, new ConfigurationBuilder().Build());
+        Assert.Equal(0, unconfigured.Get<int>("chains.evm.confirmations"));
     }
 
     [Fact]
@@ -248,6 +256,7 @@ public class JobTests(ServerFixture server)
         Assert.Equal("polygon", api.GetProperty("counterpart").GetProperty("chain").GetString());
         var heuristic = Find(operations, "bsc", "2025-08-01").GetProperty("link");
         Assert.Equal("heuristic", heuristic.GetProperty("method").GetString());
+        // Its polygon half is a plain send to an unlabelled address, a bridge-out once linked.
         Assert.Equal("bridgeOut", heuristic.GetProperty("counterpart").GetProperty("type").GetString());
         Assert.InRange(heuristic.GetProperty("confidence").GetDecimal(), 0.5m, 0.99m);
 
@@ -301,6 +310,18 @@ public class JobTests(ServerFixture server)
         Assert.Equal("deposit", Type(deposit));
         Assert.Equal("176.00", priced);
         Assert.Equal(JsonValueKind.Null, (await ClosingEurAsync()).ValueKind);
+
+        // A contract resolved before its metadata was discovered takes the metadata once it is.
+        const string token = "0x5656565656565656565656565656565656565656";
+        using (var scope = server.Factory.Services.CreateScope())
+        {
+            var store = scope.ServiceProvider.GetRequiredService<AssetStore>();
+            await store.ResolveAsync("polygon", [token], default);
+            await store.EnsureTokensAsync("polygon", [new TokenInfo(token, "NEW", "New token", 6)], default);
+        }
+        var discovered = (await server.Admin.GetFromJsonAsync<JsonElement>("api/assets?chain=polygon")).EnumerateArray()
+            .Single(asset => asset.GetProperty("contract").GetString() == token);
+        Assert.Equal(("NEW", 6), (discovered.GetProperty("symbol").GetString(), discovered.GetProperty("decimals").GetInt32()));
     }
 
     [Fact]

@@ -91,7 +91,7 @@ public static class Classifier
         if (facts.ForcedType is { } forced)
             return new Classification(forced, forced is OperationType.Error or OperationType.ContractCall, primary, flows);
 
-        // A failed call is typed as a contract call and flagged for review, whatever moved.
+        // A failed call is typed as a contract call and hidden, whatever moved.
         if (facts.Failed)
             return new Classification(OperationType.ContractCall, Hidden: true, primary, flows);
 

@@ -103,7 +103,7 @@ public static class TonRecords
         IEnumerable<(RawRecordKind Kind, string? Payload)> records)
     {
         var all = records.ToList();
-        // A reward record takes priority: when any Lending record is present, the envelope is
+        // A reward record takes priority: when any Reward record is present, the envelope is
         // never read and the facts come only from the reward payload.
         var reward = all.FirstOrDefault(record => record.Kind == RawRecordKind.Reward);
         if (reward.Payload is not null)

@@ -37,10 +37,20 @@ public class AssetStore
 
         // Only contracts already stored for this chain are excluded; the same contract on another
         // chain is a separate asset.
-        List<string> known = await _db.Assets
+        List<Asset> stored = await _db.Assets
             .Where(asset => asset.Chain == chain && contracts.Contains(asset.Contract))
-            .Select(asset => asset.Contract)
             .ToListAsync(cancellationToken);
+        List<string> known = stored.Select(asset => asset.Contract).ToList();
+
+        // A placeholder saved by ResolveAsync is not metadata yet, so it takes the discovered one.
+        foreach (Asset placeholder in stored.Where(asset => asset.Symbol == "?" && asset.Name == asset.Contract))
+        {
+            TokenInfo token = discovered.First(token => token.Contract == placeholder.Contract);
+            placeholder.Symbol = Truncate(token.Symbol, 50);
+            placeholder.Name = Truncate(token.Name, 200);
+            placeholder.Decimals = token.Decimals;
+            placeholder.IsSpam |= SpamHeuristic.LooksLikeSpam(token.Symbol, token.Name);
+        }
 
         // Duplicate contracts in one call are each added, since only stored rows are checked.
         foreach (TokenInfo token in discovered.Where(token => !known.Contains(token.Contract)))
@@ -94,8 +104,8 @@ public class AssetStore
                     Decimals = 0,
                 };
 
-            // Placeholders are saved, so later lookups find them as known and EnsureTokensAsync
-            // will not replace them with discovered metadata.
+            // Placeholders are saved, so flows can reference them; EnsureTokensAsync fills them in
+            // once their metadata is discovered.
             _db.Assets.Add(placeholder);
             assets[contract] = placeholder;
         }

@@ -13,7 +13,11 @@ namespace Tally.Server.Ledger;
 
 public partial class BridgeLinkService(TallyDbContext _db, ISettings _settings, IHttpClientFactory _httpClientFactory, ILogger<BridgeLinkService> _logger)
 {
-    private static readonly OperationType[] _outTypes = [OperationType.BridgeOut];
+    /// <summary>
+    /// Withdrawals are also considered as outgoing sides. Linking one as outgoing lets
+    /// EffectiveType turn it into BridgeOut.
+    /// </summary>
+    private static readonly OperationType[] _outTypes = [OperationType.BridgeOut, OperationType.Withdrawal];
     /// <summary>
     /// Unknown operations are also considered as incoming sides. Linking one as incoming lets
     /// EffectiveType turn it into BridgeIn.

@@ -95,10 +95,10 @@ public class SolanaSyncService(
         var positionsChanged = await UpdatePositionsAsync(walletId, chain.Key, open, seenInTransactions, epoch, cancellationToken);
 
         var tokens = transactions.Tokens().ToList();
-        var known_ = await _db.Assets.Where(asset => asset.Chain == chain.Key).Select(asset => asset.Contract).ToListAsync(cancellationToken);
+        var known_ = await _db.Assets.Where(asset => asset.Chain == chain.Key && asset.Symbol != "?").Select(asset => asset.Contract).ToListAsync(cancellationToken);
         var unknownMints = tokens.Select(token => token.Contract).Except(known_).ToList();
-        // Metadata is requested only for mints with no stored asset, so known tokens cost no
-        // provider call.
+        // Metadata is requested only for mints with no stored asset or a placeholder, so known
+        // tokens cost no provider call.
         var metadata = unknownMints.Count > 0 ? (await client.GetTokenMetadataAsync(unknownMints, cancellationToken)).ToDictionary(item => item.Mint) : [];
         // A token with no metadata, or a missing symbol or name, falls back to the mint: the
         // symbol is shortened, the name is the full mint.

@@ -42,7 +42,7 @@ public class SettingsService : ISettings
     /// reads may each load, which only costs a duplicate query.
     /// </summary>
     private IReadOnlyDictionary<string, Setting> Overrides
-        => _overrides ??= LoadOverrides();
+        => _overrides ?? LoadOverrides();
 
     public T Get<T>(string key)
     {
@@ -53,8 +53,8 @@ public class SettingsService : ISettings
 
         // Non-secret values come back in the definition's CLR type and secrets as plain strings,
         // so this cast holds once the type check above passes; an unset secret or missing default
-        // yields null here.
-        return (T)Resolve(definition).Value!;
+        // yields the type's default here, null for strings.
+        return Resolve(definition).Value is T value ? value : default!;
     }
 
     public bool IsSet(string key)
@@ -222,11 +222,22 @@ public class SettingsService : ISettings
 
     private IReadOnlyDictionary<string, Setting> LoadOverrides()
     {
-        using IServiceScope scope = _scopeFactory.CreateScope();
-        TallyDbContext db = scope.ServiceProvider.GetRequiredService<TallyDbContext>();
+        // Loaded and cached under the write lock, so a write cannot save and clear the cache
+        // between this load and its caching.
+        _writeLock.Wait();
 
-        return db.Settings
-            .AsNoTracking()
-            .ToDictionary(setting => setting.Key, StringComparer.Ordinal);
+        try
+        {
+            using IServiceScope scope = _scopeFactory.CreateScope();
+            TallyDbContext db = scope.ServiceProvider.GetRequiredService<TallyDbContext>();
+
+            return _overrides = db.Settings
+                .AsNoTracking()
+                .ToDictionary(setting => setting.Key, StringComparer.Ordinal);
+        }
+        finally
+        {
+            _writeLock.Release();
+        }
     }
 }
