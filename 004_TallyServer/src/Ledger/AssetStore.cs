@@ -11,6 +11,9 @@ namespace Tally.Server.Ledger;
 /// </summary>
 public class AssetStore
 {
+    /// <summary>The symbol of a placeholder saved for a contract whose metadata is not known yet.</summary>
+    public const string PlaceholderSymbol = "?";
+
     private readonly TallyDbContext _db;
 
     public AssetStore(TallyDbContext _db)
@@ -43,7 +46,7 @@ public class AssetStore
         List<string> known = stored.Select(asset => asset.Contract).ToList();
 
         // A placeholder saved by ResolveAsync is not metadata yet, so it takes the discovered one.
-        foreach (Asset placeholder in stored.Where(asset => asset.Symbol == "?" && asset.Name == asset.Contract))
+        foreach (Asset placeholder in stored.Where(asset => asset.Symbol == PlaceholderSymbol && asset.Name == asset.Contract))
         {
             TokenInfo token = discovered.First(token => token.Contract == placeholder.Contract);
             placeholder.Symbol = Truncate(token.Symbol, 50);
@@ -99,7 +102,7 @@ public class AssetStore
                 {
                     Chain = chain,
                     Contract = contract,
-                    Symbol = "?",
+                    Symbol = PlaceholderSymbol,
                     Name = contract,
                     Decimals = 0,
                 };

@@ -95,7 +95,7 @@ public class SolanaSyncService(
         var positionsChanged = await UpdatePositionsAsync(walletId, chain.Key, open, seenInTransactions, epoch, cancellationToken);
 
         var tokens = transactions.Tokens().ToList();
-        var known_ = await _db.Assets.Where(asset => asset.Chain == chain.Key && asset.Symbol != "?").Select(asset => asset.Contract).ToListAsync(cancellationToken);
+        var known_ = await _db.Assets.Where(asset => asset.Chain == chain.Key && asset.Symbol != AssetStore.PlaceholderSymbol).Select(asset => asset.Contract).ToListAsync(cancellationToken);
         var unknownMints = tokens.Select(token => token.Contract).Except(known_).ToList();
         // Metadata is requested only for mints with no stored asset or a placeholder, so known
         // tokens cost no provider call.
