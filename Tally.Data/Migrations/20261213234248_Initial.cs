@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
 
-namespace Tally.Data.src.Migrations
+namespace Tally.Data.Migrations
 {
     /// <inheritdoc />
     public partial class Initial : Migration
