@@ -51,6 +51,4 @@ public class Asset : Entity
     /// Exact, case-sensitive comparison with the reserved value.
     /// </summary>
     public bool IsNative => Contract == NativeContract;
-
-    public Asset() { }
 }

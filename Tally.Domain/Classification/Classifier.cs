@@ -179,7 +179,7 @@ public static class Classifier
             return OperationType.Withdraw;
 
         // No recognisable method word: value out means staking, value in means a claim or exit.
-        return !hasOut ? (!hasIn ? OperationType.ContractCall : OperationType.Withdraw) : OperationType.Stake;
+        return hasOut ? OperationType.Stake : hasIn ? OperationType.Withdraw : OperationType.ContractCall;
     }
 
     /// <summary>

@@ -35,17 +35,17 @@ public static class BridgeMatcher
         if (string.IsNullOrWhiteSpace(symbol)) return null;
 
         // Trim and upper-case come first, so the suffix tests see ".e" and ".E" alike.
-        var symbol2 = symbol.Trim().ToUpperInvariant().Replace("₮", "T");
+        var canonical = symbol.Trim().ToUpperInvariant().Replace("₮", "T");
         
         // Each suffix is tested once in this order, so only one of ".E", ".B" or ".WH" is removed
         // from a symbol ending in it. Example: "USDC.E" becomes "USDC".
         foreach (var suffix in new[] { ".E", ".B", ".WH" })
-            if (symbol2.EndsWith(suffix, StringComparison.Ordinal))
+            if (canonical.EndsWith(suffix, StringComparison.Ordinal))
             {
-                symbol2 = symbol2[..^suffix.Length];
+                canonical = canonical[..^suffix.Length];
             }
 
-        return symbol2;
+        return canonical;
     }
 
     public static IReadOnlyList<BridgeMatch> Match(IEnumerable<BridgeSide> outs, IEnumerable<BridgeSide> ins, TimeSpan window, decimal tolerance)

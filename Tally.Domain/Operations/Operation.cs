@@ -79,7 +79,7 @@ public class OperationFlow : Entity
     public bool IsFee { get; set; }
 
     /// <summary>Locked in a staking position rather than free.</summary>
-    public bool IsStaked { get; set; } = false;
+    public bool IsStaked { get; set; }
 }
 
 /// <summary>

@@ -52,7 +52,7 @@ public static class YearReportBuilder
         foreach (var group in flows.Where(flow => flow.Time < end)
                                    .GroupBy(flow => (flow.WalletId, flow.AssetId)))
         {
-            var row = new YearReportRow { WalletId = group.Key.Item1, AssetId = group.Key.Item2 };
+            var row = new YearReportRow { WalletId = group.Key.WalletId, AssetId = group.Key.AssetId };
             row.Opening = group.Where(flow => flow.Time < start).Sum(flow => flow.Amount);
 
             // Ordering by time does not change the column sums; it keeps the flows in time order
@@ -107,42 +107,42 @@ public static class YearReportBuilder
         var all = flows.ToList();
         var created = new List<LedgerFlow>();
 
-        foreach (var wallet in all.GroupBy(flow => (flow.WalletId, flow.AssetId)))
+        foreach (var holding in all.GroupBy(flow => (flow.WalletId, flow.AssetId)))
         {
             // Principal currently held by the contract; never taken below zero.
             var staked = 0m;
 
             // Grouping on time and operation id keeps each operation's flows together; ordering by
             // time lets an unstake draw only on stakes made before it.
-            foreach (var operation in wallet.GroupBy(flow => (flow.Time, flow.OperationId)).OrderBy(group => group.Key.Time).ThenBy(group => group.Key.OperationId))
+            foreach (var operation in holding.GroupBy(flow => (flow.Time, flow.OperationId)).OrderBy(group => group.Key.Time).ThenBy(group => group.Key.OperationId))
             {
-                if (operation.Any(flow => flow.IsStaked)) continue;          // owned by PairStakingLegs
-                var non = operation.First();                                 // any row carries Time and Type
+                if (operation.Any(flow => flow.IsStaked)) continue;          // staked at classification (stake accounts)
+                var first = operation.First();                               // any row carries Time and Type
                 // Fees are left out of the net, so gas paid on a stake does not enlarge the staked
                 // principal.
                 var net = operation.Where(flow => !flow.IsFee).Sum(flow => flow.Amount);
 
-                if (non.Type == OperationType.Stake && net < 0)
+                if (first.Type == OperationType.Stake && net < 0)
                 {
-                    created.Add(non with { Amount = -net, IsFee = false, IsStaked = true });
+                    created.Add(first with { Amount = -net, IsFee = false, IsStaked = true });
                     // net is negative here, so subtracting it raises staked. Example: a stake of
                     // -10 adds a staked flow of +10 and staked becomes 10.
                     staked -= net;
                 }
-                else if (non.Type is OperationType.Unstake or OperationType.Withdraw
+                else if (first.Type is OperationType.Unstake or OperationType.Withdraw
                     && net > 0)
                 {
                     // Only principal still held can come back out. Example: staked 10, unstake
                     // nets +12, so 10 leaves the position and 2 is the surplus.
                     var toStake = Math.Min(net, staked);
-                    if (toStake > 0) { created.Add(non with { Amount = -toStake, IsFee = false, IsStaked = true }); staked -= toStake; }
+                    if (toStake > 0) { created.Add(first with { Amount = -toStake, IsFee = false, IsStaked = true }); staked -= toStake; }
                     if (net > toStake)
                     {
                         // The surplus is moved out of the unstake's own column and back in as a
                         // reward, so the free balance is unchanged while the columns show it as a
                         // reward.
-                        created.Add(non with { Amount = toStake - net, IsFee = false, IsStaked = false });
-                        created.Add(non with { Amount = net - toStake, IsFee = false, IsStaked = false, Type = OperationType.StakingReward });
+                        created.Add(first with { Amount = toStake - net, IsFee = false, IsStaked = false });
+                        created.Add(first with { Amount = net - toStake, IsFee = false, IsStaked = false, Type = OperationType.StakingReward });
                     }
                 }
             }
