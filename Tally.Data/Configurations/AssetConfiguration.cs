@@ -9,10 +9,10 @@ public class AssetConfiguration : IEntityTypeConfiguration<Asset>
     public void Configure(EntityTypeBuilder<Asset> builder)
     {
         builder.Property(asset => asset.Chain).IsRequired().HasMaxLength(20);
-        builder.Property(asset => asset.Contract).IsRequired().HasMaxLength(100);
-        builder.Property(asset => asset.Symbol).HasMaxLength(50);
-        builder.Property(asset => asset.Name).HasMaxLength(200);
-        builder.Property(asset => asset.PriceId).HasMaxLength(200);
+        builder.Property(asset => asset.Contract).IsRequired().HasMaxLength(Asset.ContractMaxLength);
+        builder.Property(asset => asset.Symbol).HasMaxLength(Asset.SymbolMaxLength);
+        builder.Property(asset => asset.Name).HasMaxLength(Asset.NameMaxLength);
+        builder.Property(asset => asset.PriceId).HasMaxLength(Asset.PriceIdMaxLength);
 
         // An asset is identified by its contract within a chain, and a second row for the same
         // pair is rejected.

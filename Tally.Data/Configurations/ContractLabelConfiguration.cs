@@ -9,8 +9,8 @@ public class ContractLabelConfiguration : IEntityTypeConfiguration<ContractLabel
     public void Configure(EntityTypeBuilder<ContractLabel> builder)
     {
         builder.Property(label => label.Chain).IsRequired().HasMaxLength(20);
-        builder.Property(label => label.Address).IsRequired().HasMaxLength(100);
-        builder.Property(label => label.Protocol).IsRequired().HasMaxLength(100);
+        builder.Property(label => label.Address).IsRequired().HasMaxLength(ContractLabel.AddressMaxLength);
+        builder.Property(label => label.Protocol).IsRequired().HasMaxLength(ContractLabel.ProtocolMaxLength);
         // At most one label per contract address on each chain.
         builder.HasIndex(label => new { label.Chain, label.Address }).IsUnique();
     }

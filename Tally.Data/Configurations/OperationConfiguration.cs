@@ -10,10 +10,10 @@ public class OperationConfiguration : IEntityTypeConfiguration<Operation>
     public void Configure(EntityTypeBuilder<Operation> builder)
     {
         builder.Property(operation => operation.Chain).IsRequired().HasMaxLength(20);
-        builder.Property(operation => operation.Hash).IsRequired().HasMaxLength(100);
-        builder.Property(operation => operation.Protocol).HasMaxLength(100);
-        builder.Property(operation => operation.Method).HasMaxLength(200);
-        builder.Property(operation => operation.Note).HasMaxLength(1000);
+        builder.Property(operation => operation.Hash).IsRequired().HasMaxLength(RawTransaction.HashMaxLength);
+        builder.Property(operation => operation.Protocol).HasMaxLength(Operation.ProtocolMaxLength);
+        builder.Property(operation => operation.Method).HasMaxLength(Operation.MethodMaxLength);
+        builder.Property(operation => operation.Note).HasMaxLength(OperationOverride.NoteMaxLength);
 
         // (Chain, Hash) is unique here as well, which matches RawTransaction's key.
         builder.HasIndex(operation => new { operation.Chain, operation.Hash }).IsUnique();

@@ -8,7 +8,7 @@ public class PriceConfiguration : IEntityTypeConfiguration<Price>
 {
     public void Configure(EntityTypeBuilder<Price> builder)
     {
-        builder.Property(price => price.Source).IsRequired().HasMaxLength(300);
+        builder.Property(price => price.Source).IsRequired().HasMaxLength(Price.SourceMaxLength);
         // At most one price per asset per timestamp, so inserting a duplicate point fails.
         builder.HasIndex(price => new { price.AssetId, price.Timestamp }).IsUnique();
 

@@ -11,7 +11,7 @@ public class RawRecordConfiguration : IEntityTypeConfiguration<RawRecord>
     {
         // Fingerprint distinguishes records within one transaction and is capped at 500
         // characters.
-        builder.Property(record => record.Fingerprint).IsRequired().HasMaxLength(500);
+        builder.Property(record => record.Fingerprint).IsRequired().HasMaxLength(RawRecord.FingerprintMaxLength);
 
         // Payload is flagged for the json_valid check constraint.
         builder.Property(record => record.Payload).IsRequired().IsJson();

@@ -9,8 +9,8 @@ public class RawTransactionConfiguration : IEntityTypeConfiguration<RawTransacti
     public void Configure(EntityTypeBuilder<RawTransaction> builder)
     {
         builder.Property(transaction => transaction.Chain).IsRequired().HasMaxLength(20);
-        builder.Property(transaction => transaction.Hash).IsRequired().HasMaxLength(100);
-        builder.Property(transaction => transaction.Provider).IsRequired().HasMaxLength(50);
+        builder.Property(transaction => transaction.Hash).IsRequired().HasMaxLength(RawTransaction.HashMaxLength);
+        builder.Property(transaction => transaction.Provider).IsRequired().HasMaxLength(RawTransaction.ProviderMaxLength);
         // A transaction hash is unique per chain, so syncing the same transaction twice violates
         // this index.
         builder.HasIndex(transaction => new { transaction.Chain, transaction.Hash }).IsUnique();
