@@ -24,16 +24,16 @@ public class AlchemyClient
     private static readonly SemaphoreSlim _gate = new(1, 1);
     private static DateTime _lastCall = DateTime.MinValue;
 
-    private readonly HttpClient http;
-    private readonly AlchemyEndpoint endpoint;
-    private readonly TimeSpan minInterval;
+    private readonly HttpClient _http;
+    private readonly AlchemyEndpoint _endpoint;
+    private readonly TimeSpan _minInterval;
     private const int MaxPages = 1000;   // 1,000,000 hits per address and range
 
-    public AlchemyClient(HttpClient _http, AlchemyEndpoint _endpoint, TimeSpan _minInterval)
+    public AlchemyClient(HttpClient http, AlchemyEndpoint endpoint, TimeSpan minInterval)
     {
-        http = _http;
-        endpoint = _endpoint;
-        minInterval = _minInterval;
+        _http = http;
+        _endpoint = endpoint;
+        _minInterval = minInterval;
     }
 
     public async Task<long> GetLatestBlockAsync(CancellationToken cancellationToken)
@@ -158,12 +158,12 @@ public class AlchemyClient
             await ThrottleAsync(cancellationToken);
             try
             {
-                using var request = new HttpRequestMessage(HttpMethod.Post, endpoint.Url);
+                using var request = new HttpRequestMessage(HttpMethod.Post, _endpoint.Url);
                 request.Content = new StringContent(body, Encoding.UTF8, "application/json");
-                using var response = await http.SendAsync(request, cancellationToken);
+                using var response = await _http.SendAsync(request, cancellationToken);
                 // Attempts 0 to 3 retry on a retryable status; the fifth reply with such a status
                 // falls through and is thrown as an HTTP error.
-                if (RateLimit.IsRetryable(response.StatusCode) && attempt < 4)
+                if (RateLimit.IsRetryable(response.StatusCode) && attempt < RateLimit.Retries)
                 {
                     await Task.Delay(RateLimit.Delay(attempt, response.Headers.RetryAfter), cancellationToken);
                     continue;
@@ -177,12 +177,12 @@ public class AlchemyClient
                 {
                     var message = error.TryGetProperty("message", out var m) ? m.GetString() : error.GetRawText();
                     // Long node messages are cut to 300 characters plus an ellipsis.
-                    var text2 = $"Alchemy {method}: {(message?.Length > 300 ? message[..300] + "…" : message)}";
+                    var issue = $"Alchemy {method}: {(message?.Length > 300 ? message[..300] + "…" : message)}";
                     // Reverts get their own exception type so callers can tell a failed contract
                     // read from a provider fault.
                     throw message?.StartsWith("execution reverted", StringComparison.OrdinalIgnoreCase) == true
-                        ? new ContractCallRevertedException(text2)
-                        : new ChainProviderException(text2);
+                        ? new ContractCallRevertedException(issue)
+                        : new ChainProviderException(issue);
                 }
                 if (!root.TryGetProperty("result", out var result))
                     throw new ChainProviderException($"Alchemy {method}: response without result.");
@@ -199,16 +199,16 @@ public class AlchemyClient
 
     private async Task ThrottleAsync(CancellationToken cancellationToken)
     {
-        if (minInterval <= TimeSpan.Zero) return;
+        if (_minInterval <= TimeSpan.Zero) return;
         await _gate.WaitAsync(cancellationToken);
         try
         {
             // Example: with a 250 ms interval and the previous call 100 ms ago, this waits 150 ms;
             // the first call sees MinValue and never waits.
-            var wait = _lastCall + minInterval - DateTime.UtcNow;
+            var wait = _lastCall + _minInterval - DateTime.UtcNow;
             if (wait > TimeSpan.Zero) await Task.Delay(wait, cancellationToken);
             // Stamped after the delay while still holding the gate, so concurrent callers queue
-            // and each starts at least minInterval after the one before.
+            // and each starts at least _minInterval after the one before.
             _lastCall = DateTime.UtcNow;
         }
         finally

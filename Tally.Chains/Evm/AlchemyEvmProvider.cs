@@ -11,9 +11,9 @@ public class AlchemyEvmProvider : IEvmProvider
 
     public const string ProviderName = "alchemy";
 
-    public AlchemyEvmProvider(AlchemyClient _client)
+    public AlchemyEvmProvider(AlchemyClient client)
     {
-        this._client = _client;
+        _client = client;
     }
 
     public string Name => ProviderName;
@@ -39,8 +39,8 @@ public class AlchemyEvmProvider : IEvmProvider
         // metadata is resolved.
         foreach (var (hash, block, timestamp) in EvmRecords.SentBy(transfers, address))
         {
-            var (gasUsed, gasPrice) = await _client.GetReceiptAsync(hash, cancellationToken);
-            records.Add(EvmRecords.ToReceiptRecord(hash, block, timestamp, gasUsed, gasPrice));
+            var (receipt, transaction) = await _client.GetReceiptAsync(hash, cancellationToken);
+            records.Add(EvmRecords.ToReceiptRecord(hash, block, timestamp, receipt, transaction));
         }
 
         // Tokens not yet in the catalog get their metadata resolved through Alchemy.
@@ -79,8 +79,7 @@ public class AlchemyEvmProvider : IEvmProvider
         IReadOnlyList<string> contracts,
         CancellationToken cancellationToken)
     {
-        // The list is copied because the client takes a List rather than the read-only interface.
-        return await _client.GetTokenBalancesAsync(address, contracts.ToList(), cancellationToken);
+        return await _client.GetTokenBalancesAsync(address, contracts, cancellationToken);
     }
 
     public Task<string> CallAsync(string to, string data, CancellationToken cancellationToken)

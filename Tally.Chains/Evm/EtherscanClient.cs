@@ -232,7 +232,7 @@ public class EtherscanClient(HttpClient _http, EtherscanEndpoint _endpoint, Time
 
             // A rate-limit reply comes back as HTTP 200 with the notice in a string result, so it
             // is detected here and not by the status code.
-            if (IsRateLimited(document.RootElement) && attempt < 4)
+            if (IsRateLimited(document.RootElement) && attempt < RateLimit.Retries)
             {
                 document.Dispose();
                 await Task.Delay(RateLimit.Delay(attempt), cancellationToken);

@@ -12,9 +12,9 @@ public class EtherscanEvmProvider : IEvmProvider
 
     public const string ProviderName = "etherscan";
 
-    public EtherscanEvmProvider(EtherscanClient _client)
+    public EtherscanEvmProvider(EtherscanClient client)
     {
-        this._client = _client;
+        _client = client;
     }
 
     public string Name => ProviderName;

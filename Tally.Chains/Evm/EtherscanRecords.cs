@@ -57,13 +57,13 @@ public static class EtherscanRecords
     public static IEnumerable<string> StakingShareContracts(
         IEnumerable<JsonElement> normalRows, IEnumerable<JsonElement> tokenRows)
     {
-        var toHub = normalRows.Where(row => Address(row, "to") == "0x0000000000000000000000000000000000002002")
+        var toHub = normalRows.Where(row => Address(row, "to") == EvmRecords.StakeHub)
             .Select(row => Text(row, "hash").ToLowerInvariant()).ToHashSet(StringComparer.Ordinal);
         // Hashes on both sides are lowercased before matching, so hex case cannot split a
         // transaction.
         return tokenRows.Where(row => toHub.Contains(Text(row, "hash").ToLowerInvariant())
-            && (Address(row, "from") == "0x0000000000000000000000000000000000000000"
-                || Address(row, "to") == "0x0000000000000000000000000000000000000000"))
+            && (Address(row, "from") == EvmRecords.ZeroAddress
+                || Address(row, "to") == EvmRecords.ZeroAddress))
             .Select(row => Address(row, "contractAddress")).Distinct();
     }
 

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Numerics;
 using System.Text.Json;
+using Tally.Domain.Chains;
 using Tally.Domain.Classification;
 using Tally.Domain.Operations;
 using Tally.Domain.Raw;
@@ -64,7 +65,7 @@ public static class EvmRecords
     /// <summary>Builds a receipt record from a JSON-RPC receipt and its transaction.</summary>
     public static ChainRecord ToReceiptRecord(string hash, long block, DateTime time, JsonElement receipt, JsonElement transaction)
     {
-        var payload = System.Text.Json.JsonSerializer.Serialize(new { receipt, transaction });
+        var payload = JsonSerializer.Serialize(new { receipt, transaction });
         return new(hash, block, time, RawRecordKind.Receipt, "rc|" + hash, payload);
     }
 
@@ -88,9 +89,9 @@ public static class EvmRecords
         // account. Two rewards for the same account and hub in one minute share an identity, and
         // an account shorter than eight characters throws.
         var suffix = time.ToString("yyyyMMddHHmm", CultureInfo.InvariantCulture) + "-" + account[^8..];
-        var payload = System.Text.Json.JsonSerializer.Serialize(new { account, hub, amount = wei.ToString(CultureInfo.InvariantCulture) });
+        var payload = JsonSerializer.Serialize(new { account, hub, amount = wei.ToString(CultureInfo.InvariantCulture) });
         // Block is always 0 for synthetic reward records.
-        return new("reward:" + hub + ":" + suffix, 0, time, RawRecordKind.Reward, RewardFingerprint(account, hub) + suffix, payload);
+        return new(ChainInfo.RewardHashPrefix + hub + ":" + suffix, 0, time, RawRecordKind.Reward, RewardFingerprint(account, hub) + suffix, payload);
     }
 
     /// <summary>The time-independent prefix of a reward record's identity.</summary>
@@ -183,11 +184,11 @@ public static class EvmRecords
                 .Select(item => (item.Kind, item.Document.RootElement.GetRawText())).ToList(), nativeDecimals);
             if (etherscanRecords.Count == 0)
                 return new(chain, hash, time, alchemy.Initiator, alchemy.Counterparty, alchemy.Function, alchemy.ReceiptFailed, alchemy.Legs);
-            var sonic = EtherscanRecords.Read(etherscanRecords.Select(item => (item.Kind, item.Document.RootElement)), nativeDecimals);
+            var etherscan = EtherscanRecords.Read(etherscanRecords.Select(item => (item.Kind, item.Document.RootElement)), nativeDecimals);
             // Values from the indexing service win, and block explorer values only fill gaps. A
             // failure flag from either source marks the transaction failed.
-            return new(chain, hash, time, alchemy.Initiator ?? sonic.From, alchemy.Counterparty ?? sonic.To,
-                alchemy.Function ?? sonic.Method, alchemy.ReceiptFailed || sonic.Reverted, Merge(alchemy.Legs, sonic.Legs));
+            return new(chain, hash, time, alchemy.Initiator ?? etherscan.From, alchemy.Counterparty ?? etherscan.To,
+                alchemy.Function ?? etherscan.Method, alchemy.ReceiptFailed || etherscan.Reverted, Merge(alchemy.Legs, etherscan.Legs));
         }
         finally { foreach (var item in parsed) item.Document.Dispose(); }
     }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Numerics;
 using System.Text.Json;
 using Tally.Chains.Evm;
+using Tally.Domain.Chains;
 using Tally.Domain.Classification;
 using Tally.Domain.Operations;
 using Tally.Domain.Raw;
@@ -30,11 +31,11 @@ public static class SolanaRecords
         return new(signature, Slot(transaction), time, RawRecordKind.Normal, $"s|{signature}", transaction.GetRawText());
     }
 
-    public static string RewardHash(string stakeAccount, long epoch) => $"reward:{stakeAccount}:{epoch}";
+    public static string RewardHash(string stakeAccount, long epoch) => $"{ChainInfo.RewardHashPrefix}{stakeAccount}:{epoch}";
 
     public static ChainRecord ToRecord(this InflationReward reward, DateTime time)
     {
-        var raw = System.Text.Json.JsonSerializer.Serialize(new { stakeAccount = reward.Address, epoch = reward.Epoch, amount = reward.Lamports, postBalance = reward.PostBalance,
+        var raw = JsonSerializer.Serialize(new { stakeAccount = reward.Address, epoch = reward.Epoch, amount = reward.Lamports, postBalance = reward.PostBalance,
             effectiveSlot = reward.EffectiveSlot, commission = reward.Commission });
         return new(RewardHash(reward.Address, reward.Epoch), reward.EffectiveSlot, time, RawRecordKind.Reward, $"r|{reward.Address}|{reward.Epoch}", raw);
     }
@@ -53,7 +54,7 @@ public static class SolanaRecords
     {
         // Searches inner instructions too, so stake actions reached through another program are
         // still found.
-        foreach (var instruction in Instructions(transaction).Where(instruction => Text(instruction, "programId") == "Stake11111111111111111111111111111111111111"))
+        foreach (var instruction in Instructions(transaction).Where(instruction => Text(instruction, "programId") == SolanaRpcClient.StakeProgram))
         {
             if (instruction.TryGetProperty("parsed", out var parsed) && parsed.ValueKind == JsonValueKind.Object && parsed.TryGetProperty("info", out var info))
             {
@@ -80,17 +81,17 @@ public static class SolanaRecords
             // Lamports are scaled by nine decimals, so 2,500,000,000 becomes 2.5.
             var normalized = EvmRecords.ToAmount(amount.ToString(CultureInfo.InvariantCulture), NativeDecimals).GetValueOrDefault();
             var stake = value.GetProperty("stakeAccount").GetString()!;
-            return new(chain, hash, time, null, "Stake11111111111111111111111111111111111111", "reward", false,
+            return new(chain, hash, time, null, SolanaRpcClient.StakeProgram, "reward", false,
                 [new("native", normalized, null, stake, LegKind.Transfer)], null, OperationType.StakingReward);
         }
         // Without a reward record, exactly one signature record is required; none or several
         // throws.
         var subject = all.Single(record => record.Kind == RawRecordKind.Normal).Raw!;
-        using var document2 = JsonDocument.Parse(subject);
-        var transaction = document2.RootElement;
+        using var transactionDocument = JsonDocument.Parse(subject);
+        var transaction = transactionDocument.RootElement;
         var meta = transaction.GetProperty("meta");
         var accounts = AccountKeys(transaction);
-        string? fee = accounts.FirstOrDefault();
+        string? feePayer = accounts.FirstOrDefault();
         var feeRaw = meta.TryGetProperty("fee", out var feeValue) && feeValue.ValueKind == JsonValueKind.Number ? feeValue.GetInt64() : 0;
         // Any err value other than null marks the transaction failed; its balance changes and fee
         // are still recorded.
@@ -120,19 +121,19 @@ public static class SolanaRecords
             var key = (balance.Owner!, balance.Mint!); balances[key] = (balances.GetValueOrDefault(key).Raw + sign * balance.Raw, balance.Decimals);
         }
         foreach (var ((owner, mint), (raw, decimals)) in balances) AddLeg(legs, mint, raw, decimals, owner);
-        if (feeRaw > 0 && fee is not null) legs.Add(new("native", EvmRecords.ToAmount(feeRaw.ToString(CultureInfo.InvariantCulture), NativeDecimals).GetValueOrDefault(), fee, null, LegKind.Fee));
+        if (feeRaw > 0 && feePayer is not null) legs.Add(new("native", EvmRecords.ToAmount(feeRaw.ToString(CultureInfo.InvariantCulture), NativeDecimals).GetValueOrDefault(), feePayer, null, LegKind.Fee));
 
         // Only top-level instructions are used here; inner instructions are left out of the
         // subject choice.
-        var instruction = TopLevelInstructions(transaction).Where(instruction =>
+        var instructions = TopLevelInstructions(transaction).Where(instruction =>
             Text(instruction, "programId") is { } p && !_noisePrograms.Contains(p)).ToList();
         // A stake instruction wins over the first remaining instruction, so a stake action counts
         // as the subject even when another program comes first.
-        var stakingIndex = instruction.FindIndex(instruction => Text(instruction, "programId") == "Stake11111111111111111111111111111111111111");
-        var subjectInstruction = stakingIndex >= 0 ? instruction[stakingIndex] : instruction.FirstOrDefault();
+        var stakingIndex = instructions.FindIndex(instruction => Text(instruction, "programId") == SolanaRpcClient.StakeProgram);
+        var subjectInstruction = stakingIndex >= 0 ? instructions[stakingIndex] : instructions.FirstOrDefault();
         var program = subjectInstruction.ValueKind == JsonValueKind.Object ? Text(subjectInstruction, "programId") : null;
         var operation = subjectInstruction.ValueKind == JsonValueKind.Object && subjectInstruction.TryGetProperty("parsed", out var parsed) && parsed.ValueKind == JsonValueKind.Object ? Text(parsed, "type") : null;
-        return new(chain, hash, time, fee, program, operation, failed, legs, null, null);
+        return new(chain, hash, time, feePayer, program, operation, failed, legs, null, null);
     }
 
     private static void AddLeg(List<Leg> legs, string asset, BigInteger raw, int decimals, string account)

@@ -29,11 +29,11 @@ public class SolanaRpcClient
     private readonly SolanaEndpoint _endpoint;
     private readonly TimeSpan _minInterval;
 
-    public SolanaRpcClient(HttpClient _http, SolanaEndpoint _endpoint, TimeSpan _minInterval)
+    public SolanaRpcClient(HttpClient http, SolanaEndpoint endpoint, TimeSpan minInterval)
     {
-        this._http = _http;
-        this._endpoint = _endpoint;
-        this._minInterval = _minInterval;
+        _http = http;
+        _endpoint = endpoint;
+        _minInterval = minInterval;
     }
 
     /// <summary>Every transaction for an address. Only signatures are paged; the transactions themselves are fetched one at a time, because a parsed transaction is several megabytes for a large operation. An account can carry hundreds of thousands of transactions, and what it occupies at once bounds what it can emit — Helius` getTransactionsForAddress returns full transactions across a thousand signatures in a single call, which is exactly the load removed.</summary>
@@ -50,10 +50,10 @@ public class SolanaRpcClient
             JsonObject options = new() { ["limit"] = PageSize, ["commitment"] = "finalized" };
             if (before != null) options["before"] = before;
             if (until != null) options["until"] = until;
-            JsonElement page_ = await RpcAsync("getSignaturesForAddress",
+            JsonElement result = await RpcAsync("getSignaturesForAddress",
                 new JsonArray(address, options), cancellationToken);
 
-            List<string> sigs = page_.EnumerateArray().Select(item => item.GetProperty("signature").GetString()!).ToList();
+            List<string> sigs = result.EnumerateArray().Select(item => item.GetProperty("signature").GetString()!).ToList();
             signatures.AddRange(sigs);
             // A short page ends paging. A history that is an exact multiple of PageSize costs one
             // further call that returns an empty page.
@@ -236,7 +236,7 @@ public class SolanaRpcClient
         return list;
     }
 
-    private async Task<JsonElement> RpcAsync(string method, JsonNode parameters, CancellationToken cancellationToken, int retries = 4)
+    private async Task<JsonElement> RpcAsync(string method, JsonNode parameters, CancellationToken cancellationToken, int retries = RateLimit.Retries)
     {
         // The id is fixed at 1 because each request carries a single call.
         string body = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = method, ["params"] = parameters }.ToJsonString();

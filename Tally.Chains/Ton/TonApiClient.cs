@@ -29,10 +29,10 @@ public class TonApiClient
     public const int PageSize = 100;
     private const int MaxPages = 1000;
 
-    private readonly HttpClient http;
-    private readonly string baseUrl;
-    private readonly string? apiKey;
-    private readonly TimeSpan minInterval;
+    private readonly HttpClient _http;
+    private readonly string _baseUrl;
+    private readonly string? _apiKey;
+    private readonly TimeSpan _minInterval;
 
     /// <summary>
     /// Static, so every instance in the process shares one gate and one last-call time, even though
@@ -41,12 +41,12 @@ public class TonApiClient
     private static readonly SemaphoreSlim _gate = new(1, 1);
     private static DateTime _lastCall = DateTime.MinValue;
 
-    public TonApiClient(HttpClient _http, string _baseUrl, string? _apiKey, TimeSpan _minInterval)
+    public TonApiClient(HttpClient http, string baseUrl, string? apiKey, TimeSpan minInterval)
     {
-        http = _http;
-        baseUrl = _baseUrl;
-        apiKey = _apiKey;
-        minInterval = _minInterval;
+        _http = http;
+        _baseUrl = baseUrl;
+        _apiKey = apiKey;
+        _minInterval = minInterval;
     }
 
     // ---- Inbound events -----------------------------------------------------
@@ -159,7 +159,7 @@ public class TonApiClient
             return new JettonHolding(
                 Address(jetton, "address")!,
                 Integer(item, "balance"),
-                jetton.TryGetProperty("decimals", out var decimals) ? decimals.GetInt32() : 9,
+                jetton.TryGetProperty("decimals", out var decimals) ? decimals.GetInt32() : TonRecords.NativeDecimals,
                 Text(jetton, "symbol"),
                 Text(jetton, "name")
             );
@@ -170,7 +170,7 @@ public class TonApiClient
 
     private async Task<JsonDocument> GetAsync(string path, string what, CancellationToken cancellationToken)
     {
-        var url = baseUrl.TrimEnd('/') + path;
+        var url = _baseUrl.TrimEnd('/') + path;
 
         for (var attempt = 0; ; attempt++)
         {
@@ -179,17 +179,17 @@ public class TonApiClient
             try
             {
                 using var request = new HttpRequestMessage(HttpMethod.Get, url);
-                if (!string.IsNullOrWhiteSpace(apiKey))
+                if (!string.IsNullOrWhiteSpace(_apiKey))
                 {
-                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _apiKey);
                 }
 
-                using var response = await http.SendAsync(request, cancellationToken);
+                using var response = await _http.SendAsync(request, cancellationToken);
 
                 // Attempts 0 to 3 wait and retry. On attempt 4, a retryable status goes on to the
                 // failure check, so there are at most five requests. Each retry passes through the
                 // throttle again.
-                if (RateLimit.IsRetryable(response.StatusCode) && attempt < 4)
+                if (RateLimit.IsRetryable(response.StatusCode) && attempt < RateLimit.Retries)
                 {
                     await Task.Delay(RateLimit.Delay(attempt, response.Headers.RetryAfter), cancellationToken);
                     continue;
@@ -214,7 +214,7 @@ public class TonApiClient
     private async Task ThrottleAsync(CancellationToken cancellationToken)
     {
         // A zero or negative interval turns pacing off and never touches the shared gate.
-        if (minInterval <= TimeSpan.Zero)
+        if (_minInterval <= TimeSpan.Zero)
         {
             return;
         }
@@ -225,7 +225,7 @@ public class TonApiClient
             // The gate is held through the delay, so concurrent callers queue. For example, with a
             // 1s interval and the last call 300ms ago, this waits 700ms. The initial MinValue
             // gives a negative result, so there is no wait.
-            var due = _lastCall + minInterval - DateTime.UtcNow;
+            var due = _lastCall + _minInterval - DateTime.UtcNow;
             if (due > TimeSpan.Zero)
             {
                 await Task.Delay(due, cancellationToken);

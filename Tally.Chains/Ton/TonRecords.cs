@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Text.Json;
 
 using Tally.Chains.Evm;
+using Tally.Domain.Chains;
 using Tally.Domain.Classification;
 using Tally.Domain.Operations;
 using Tally.Domain.Raw;
@@ -12,8 +13,6 @@ namespace Tally.Chains.Ton;
 public static class TonRecords
 {
     public const int NativeDecimals = 9;
-
-    private const string? Outside = null;
 
     public static ChainRecord ToRecord(JsonElement tonEvent)
     {
@@ -43,7 +42,7 @@ public static class TonRecords
             amount = nanotons.ToString(CultureInfo.InvariantCulture)
         });
         return new ChainRecord(
-            "reward:" + pool + ":" + id,
+            ChainInfo.RewardHashPrefix + pool + ":" + id,
             0,
             time,
             RawRecordKind.Reward,
@@ -142,7 +141,7 @@ public static class TonRecords
         var legs = new List<Leg>();
         string? program = null;
         string? counterparty = null;
-        string? to = null;
+        string? method = null;
         OperationType? operation = scam ? OperationType.Spam : null;
 
         foreach (var action in Actions(tonEvent))
@@ -150,7 +149,7 @@ public static class TonRecords
             var type = TypeOf(action);
             // The first action's type becomes the transaction's method label, and the ??=
             // assignments below likewise keep the first counterparty, program and operation seen.
-            to ??= type;
+            method ??= type;
             // The type of a scam event's first action is still kept so the record shows what was
             // attempted, but a scam event never produces legs.
             if (scam)
@@ -201,19 +200,19 @@ public static class TonRecords
                     // in as the other party; when it is absent the party is left null.
                     if (detail.TryGetProperty("ton_in", out _))
                     {
-                        AddLeg(legs, "native", TonApiClient.Integer(detail, "ton_in"), NativeDecimals, sender, router ?? Outside);
+                        AddLeg(legs, "native", TonApiClient.Integer(detail, "ton_in"), NativeDecimals, sender, router);
                     }
                     else if (detail.TryGetProperty("jetton_master_in", out var input))
                     {
-                        AddLeg(legs, TonApiClient.Address(input, "address"), TonApiClient.Integer(detail, "amount_in"), Decimals(input), sender, router ?? Outside);
+                        AddLeg(legs, TonApiClient.Address(input, "address"), TonApiClient.Integer(detail, "amount_in"), Decimals(input), sender, router);
                     }
                     if (detail.TryGetProperty("ton_out", out _))
                     {
-                        AddLeg(legs, "native", TonApiClient.Integer(detail, "ton_out"), NativeDecimals, router ?? Outside, sender);
+                        AddLeg(legs, "native", TonApiClient.Integer(detail, "ton_out"), NativeDecimals, router, sender);
                     }
                     else if (detail.TryGetProperty("jetton_master_out", out var output))
                     {
-                        AddLeg(legs, TonApiClient.Address(output, "address"), TonApiClient.Integer(detail, "amount_out"), Decimals(output), router ?? Outside, sender);
+                        AddLeg(legs, TonApiClient.Address(output, "address"), TonApiClient.Integer(detail, "amount_out"), Decimals(output), router, sender);
                     }
                     break;
                 }
@@ -258,7 +257,7 @@ public static class TonRecords
         {
             AddLeg(legs, "native", extra, NativeDecimals, null, wallet);
         }
-        return new TransactionFacts(chain, hash, time, wallet, counterparty, to, false, legs, program, operation);
+        return new TransactionFacts(chain, hash, time, wallet, counterparty, method, false, legs, program, operation);
     }
 
     private static void AddLeg(List<Leg> legs, string? asset, BigInteger raw, int decimals, string? from, string? to)

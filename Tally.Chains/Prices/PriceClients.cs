@@ -23,10 +23,10 @@ public class DefiLlamaClient
     /// </summary>
     public const string SearchWidth = "12h";
 
-    public DefiLlamaClient(HttpClient _http, string _baseUrl)
+    public DefiLlamaClient(HttpClient http, string baseUrl)
     {
-        this._http = _http;
-        this._baseUrl = _baseUrl;
+        _http = http;
+        _baseUrl = baseUrl;
     }
 
     /// <summary>
@@ -117,10 +117,10 @@ public class FrankfurterClient
     private readonly HttpClient _http;
     private readonly string _baseUrl;
 
-    public FrankfurterClient(HttpClient _http, string _baseUrl)
+    public FrankfurterClient(HttpClient http, string baseUrl)
     {
-        this._http = _http;
-        this._baseUrl = _baseUrl;
+        _http = http;
+        _baseUrl = baseUrl;
     }
 
     /// <summary>
