@@ -17,10 +17,10 @@ public class ContractLabelsController : ControllerBase
 	private readonly TallyDbContext _db;
 	private readonly IBackgroundJobClient _jobs;
 
-	public ContractLabelsController(TallyDbContext _db, IBackgroundJobClient _jobs)
+	public ContractLabelsController(TallyDbContext db, IBackgroundJobClient jobs)
 	{
-		this._db = _db;
-		this._jobs = _jobs;
+		_db = db;
+		_jobs = jobs;
 	}
 
 	[HttpGet]

@@ -32,13 +32,13 @@ public class HealthController : ControllerBase
 	private readonly IConfiguration _configuration;
 	private readonly ILogger<HealthController> _logger;
 
-	public HealthController(TallyDbContext _db, JobStorage _jobStorage, ISettings _settings, IConfiguration _configuration, ILogger<HealthController> _logger)
+	public HealthController(TallyDbContext db, JobStorage jobStorage, ISettings settings, IConfiguration configuration, ILogger<HealthController> logger)
 	{
-		this._db = _db;
-		this._jobStorage = _jobStorage;
-		this._settings = _settings;
-		this._configuration = _configuration;
-		this._logger = _logger;
+		_db = db;
+		_jobStorage = jobStorage;
+		_settings = settings;
+		_configuration = configuration;
+		_logger = logger;
 	}
 
 	[HttpGet]

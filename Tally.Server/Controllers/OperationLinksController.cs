@@ -31,11 +31,11 @@ public class OperationLinksController : ControllerBase
 	private readonly BridgeLinkService _links;
 	private readonly IBackgroundJobClient _jobs;
 
-	public OperationLinksController(TallyDbContext _db, BridgeLinkService _links, IBackgroundJobClient _jobs)
+	public OperationLinksController(TallyDbContext db, BridgeLinkService links, IBackgroundJobClient jobs)
 	{
-		this._db = _db;
-		this._links = _links;
-		this._jobs = _jobs;
+		_db = db;
+		_links = links;
+		_jobs = jobs;
 	}
 
 	[HttpGet("candidates/{operationId:guid}")]

@@ -19,16 +19,16 @@ namespace Tally.Server.Controllers;
 [Route("api/operations")]
 public class OperationsController : ControllerBase
 {
-    private readonly TallyDbContext db;
-    private readonly ISettings settings;
-    private readonly IBackgroundJobClient jobs;
+    private readonly TallyDbContext _db;
+    private readonly ISettings _settings;
+    private readonly IBackgroundJobClient _jobs;
 
-    public OperationsController(TallyDbContext _db, ISettings _settings,
-        IBackgroundJobClient _jobs)
+    public OperationsController(TallyDbContext db, ISettings settings,
+        IBackgroundJobClient jobs)
     {
-        db = _db;
-        settings = _settings;
-        jobs = _jobs;
+        _db = db;
+        _settings = settings;
+        _jobs = jobs;
     }
 
     [HttpGet]
@@ -58,7 +58,7 @@ public class OperationsController : ControllerBase
             throw new HttpException(400, "Date range out of order or out of range.");
         (DateTime start, DateTime end) = Bounds(from.Value, to.Value);
 
-        IQueryable<Operation> query = db.Operations.Where(operation =>
+        IQueryable<Operation> query = _db.Operations.Where(operation =>
             operation.Time >= start && operation.Time < end);
         if (!string.IsNullOrWhiteSpace(chain))
             query = query.Where(operation => operation.Chain == chain);
@@ -89,7 +89,7 @@ public class OperationsController : ControllerBase
         List<OperationDto> result, CancellationToken cancellationToken)
     {
         List<long> ids = operations.Select(operation => operation.Id).ToList();
-        List<OperationLink> links = await db.OperationLinks.AsNoTracking()
+        List<OperationLink> links = await _db.OperationLinks.AsNoTracking()
             .Where(link => link.Status == LinkStatus.Active
                 && (ids.Contains(link.OutOperationId) || ids.Contains(link.InOperationId)))
             .ToListAsync(cancellationToken);
@@ -100,7 +100,7 @@ public class OperationsController : ControllerBase
         // counterpart can be found in the dictionary by id.
         List<long> others = links.SelectMany(link =>
             new[] { link.OutOperationId, link.InOperationId }).Distinct().ToList();
-        Dictionary<long, Operation> operationsById = await db.Operations
+        Dictionary<long, Operation> operationsById = await _db.Operations
             .Where(operation => others.Contains(operation.Id))
             .Include(operation => operation.Flows).ThenInclude(flow => flow.Wallet)
             .Include(operation => operation.Flows).ThenInclude(flow => flow.Asset)
@@ -133,12 +133,12 @@ public class OperationsController : ControllerBase
     public async Task<ActionResult<OperationDto>> Override(Guid id,
         [FromBody] OperationOverrideRequest request, CancellationToken cancellationToken)
     {
-        Operation operation = await db.Operations
+        Operation operation = await _db.Operations
             .Include(operation => operation.Flows).ThenInclude(flow => flow.Wallet)
             .Include(operation => operation.Flows).ThenInclude(flow => flow.Asset)
             .SingleOrDefaultAsync(item => item.PublicId == id, cancellationToken)
             ?? throw new HttpException(404, "Operation not found.");
-        OperationOverride? correction = await db.OperationOverrides.SingleOrDefaultAsync(
+        OperationOverride? correction = await _db.OperationOverrides.SingleOrDefaultAsync(
             item => item.Chain == operation.Chain && item.Hash == operation.Hash,
             cancellationToken);
         // Blank notes are stored as null, and notes are trimmed, then cut to 1000 characters.
@@ -148,7 +148,7 @@ public class OperationsController : ControllerBase
         // The note is always taken from the request, so sending no note clears any earlier one;
         // with type and hidden also null, the correction is reset.
         Apply(operation, correction, request.Type, request.Hidden, note);
-        await db.SaveChangesAsync(cancellationToken);
+        await _db.SaveChangesAsync(cancellationToken);
         return OperationDto.From(operation);
     }
 
@@ -171,14 +171,14 @@ public class OperationsController : ControllerBase
 
         // Ids that match no operation are skipped, and the result holds only the operations that
         // were found.
-        List<Operation> operations = await db.Operations
+        List<Operation> operations = await _db.Operations
             .Where(operation => ids.Contains(operation.PublicId))
             .Include(operation => operation.Flows).ThenInclude(flow => flow.Wallet)
             .Include(operation => operation.Flows).ThenInclude(flow => flow.Asset)
             .AsSplitQuery()
             .ToListAsync(cancellationToken);
         List<string> hashes = operations.Select(operation => operation.Hash).Distinct().ToList();
-        List<OperationOverride> corrections = await db.OperationOverrides
+        List<OperationOverride> corrections = await _db.OperationOverrides
             .Where(item => hashes.Contains(item.Hash))
             .ToListAsync(cancellationToken);
         foreach (Operation operation in operations)
@@ -198,7 +198,7 @@ public class OperationsController : ControllerBase
             // with the same chain and hash finds it instead of adding a second row.
             if (created != null) corrections.Add(created);
         }
-        await db.SaveChangesAsync(cancellationToken);
+        await _db.SaveChangesAsync(cancellationToken);
         return operations.Select(OperationDto.From).ToList();
     }
 
@@ -213,7 +213,7 @@ public class OperationsController : ControllerBase
         // the operation goes back to its detected type and default hidden flag.
         if (type == null && hidden == null && note == null)
         {
-            if (correction != null) db.OperationOverrides.Remove(correction);
+            if (correction != null) _db.OperationOverrides.Remove(correction);
             operation.IsOverridden = false;
             operation.Type = operation.DetectedType;
             operation.Hidden = DefaultHidden(operation);
@@ -226,7 +226,7 @@ public class OperationsController : ControllerBase
                 correction = new OperationOverride { Chain = operation.Chain,
                     Hash = operation.Hash };
                 created = correction;
-                db.OperationOverrides.Add(correction);
+                _db.OperationOverrides.Add(correction);
             }
             correction.Type = type;
             correction.Hidden = hidden;
@@ -249,7 +249,7 @@ public class OperationsController : ControllerBase
     {
         // The job runs outside this request, so it gets no request cancellation token; closing the
         // request does not stop it.
-        string jobId = jobs.Enqueue<ReclassifyJob>(job =>
+        string jobId = _jobs.Enqueue<ReclassifyJob>(job =>
             job.ExecuteAsync(CancellationToken.None));
         return Accepted(new JobStartedDto { JobId = jobId });
     }
@@ -274,7 +274,7 @@ public class OperationsController : ControllerBase
     {
         // Period bounds follow the configured report time zone, so a calendar year in the report
         // starts and ends at local midnight, not at UTC midnight.
-        TimeZoneInfo zone = TimeZoneInfo.FindSystemTimeZoneById(settings.Get<string>("report.timeZone"));
+        TimeZoneInfo zone = TimeZoneInfo.FindSystemTimeZoneById(_settings.Get<string>("report.timeZone"));
         DateTime start = TimeZoneInfo.ConvertTimeToUtc(from.ToDateTime(TimeOnly.MinValue), zone);
         // The end bound is exclusive: the local midnight after the last day, turned into UTC. For
         // a range from 2024-01-01 to 2024-12-31 this is 2025-01-01 00:00 in the report time zone.

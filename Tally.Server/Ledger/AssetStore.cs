@@ -16,9 +16,9 @@ public class AssetStore
 
     private readonly TallyDbContext _db;
 
-    public AssetStore(TallyDbContext _db)
+    public AssetStore(TallyDbContext db)
     {
-        this._db = _db;
+        _db = db;
     }
 
     /// <summary>
@@ -49,8 +49,8 @@ public class AssetStore
         foreach (Asset placeholder in stored.Where(asset => asset.Symbol == PlaceholderSymbol && asset.Name == asset.Contract))
         {
             TokenInfo token = discovered.First(token => token.Contract == placeholder.Contract);
-            placeholder.Symbol = Truncate(token.Symbol, 50);
-            placeholder.Name = Truncate(token.Name, 200);
+            placeholder.Symbol = Truncate(token.Symbol, Asset.SymbolMaxLength);
+            placeholder.Name = Truncate(token.Name, Asset.NameMaxLength);
             placeholder.Decimals = token.Decimals;
             placeholder.IsSpam |= SpamHeuristic.LooksLikeSpam(token.Symbol, token.Name);
         }
@@ -61,8 +61,8 @@ public class AssetStore
             {
                 Chain = chain,
                 Contract = token.Contract,
-                Symbol = Truncate(token.Symbol, 50),
-                Name = Truncate(token.Name, 200),
+                Symbol = Truncate(token.Symbol, Asset.SymbolMaxLength),
+                Name = Truncate(token.Name, Asset.NameMaxLength),
                 Decimals = token.Decimals,
                 IsSpam = SpamHeuristic.LooksLikeSpam(token.Symbol, token.Name),
             });

@@ -37,7 +37,7 @@ public partial class BridgeLinkService(TallyDbContext _db, ISettings _settings, 
         var ins = await SidesAsync(_inTypes, linkedIn, false, cancellationToken);
         var created = new List<OperationLink>();
 
-        var lifi = new LifiClient(_httpClientFactory.CreateClient("prices"), _settings.Get<string>("bridges.lifiUrl"));
+        var lifi = new LifiClient(_httpClientFactory.CreateClient(PriceService.HttpClientName), _settings.Get<string>("bridges.lifiUrl"));
 
         // LI.FI is identified by the destination transaction, which links operations directly.
         foreach (var outSide in outs.Where(side => side.Protocol == "LI.FI").ToList())
@@ -104,7 +104,7 @@ public partial class BridgeLinkService(TallyDbContext _db, ISettings _settings, 
         {
             _db.OperationLinks.AddRange(created);
             await _db.SaveChangesAsync(cancellationToken);
-            // Types are applied only after saving, because ApplyTypesAsync reads the Auto links
+            // Types are applied only after saving, because ApplyTypesAsync reads the active links
             // back from the database.
             await ApplyTypesAsync(created.SelectMany(link => (long[])[link.OutOperationId, link.InOperationId]).ToList(), cancellationToken);
         }
@@ -128,7 +128,7 @@ public partial class BridgeLinkService(TallyDbContext _db, ISettings _settings, 
 
         foreach (var operation in operations.Where(operation => !corrected.Contains((operation.Chain, operation.Hash))))
         {
-            // Any Auto link counts, including links created before this call.
+            // Any active link counts, including links created before this call.
             operation.Type = EffectiveType(operation.DetectedType, links.Any(link => link.InOperationId == operation.Id), links.Any(link => link.OutOperationId == operation.Id));
         }
 

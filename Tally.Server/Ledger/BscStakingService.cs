@@ -15,21 +15,21 @@ namespace Tally.Server.Ledger;
 
 public class BscStakingService
 {
-    TallyDbContext db;
-    EvmStakingLedger inner;
-    ILogger<BscStakingService> logger;
+    TallyDbContext _db;
+    EvmStakingLedger _ledger;
+    ILogger<BscStakingService> _logger;
 
-    const string StakeHubContract = "0x0000000000000000000000000000000000002002";
+    const string StakeHubContract = EvmRecords.StakeHub;
     const string StakeHubProtocol = "StakeHub";
 
     public static readonly string PooledSignature = "getPooledBNB(address)";
     public static readonly string LockedSignature = "lockedBNBs(address,uint256)";
-	    
-    public BscStakingService(TallyDbContext _db, EvmStakingLedger _ledger, ILogger<BscStakingService> _logger)
+
+    public BscStakingService(TallyDbContext db, EvmStakingLedger ledger, ILogger<BscStakingService> logger)
     {
-        db = _db;
-        inner = _ledger;
-        logger = _logger;
+        _db = db;
+        _ledger = ledger;
+        _logger = logger;
     }
 
     public async Task<bool> MarkSharesAsync(string chain, IReadOnlyList<string> contracts, CancellationToken cancellationToken)
@@ -39,7 +39,7 @@ public class BscStakingService
             return false;
         }
 
-        var assets = await db.Assets
+        var assets = await _db.Assets
             .Where(asset => asset.Chain == chain && contracts.Contains(asset.Contract) && !asset.IsStakingShare)
             .ToListAsync(cancellationToken);
 
@@ -48,7 +48,7 @@ public class BscStakingService
             // A share token is never left flagged as spam, even if it was flagged earlier.
             asset.IsSpam = false;
         }
-        await db.SaveChangesAsync(cancellationToken);
+        await _db.SaveChangesAsync(cancellationToken);
         // Reports true only when at least one asset changed; assets already marked are skipped by
         // the query.
         return assets.Count > 0;
@@ -64,31 +64,31 @@ public class BscStakingService
             return (EvmStakingLedger.Nothing, false, BigInteger.Zero);
         }
 
-        var isNew = await inner.EnsurePositionAsync(walletId, chain.Key, StakeHubContract, StakeHubProtocol, cancellationToken);
+        var isNew = await _ledger.EnsurePositionAsync(walletId, chain.Key, StakeHubContract, StakeHubProtocol, cancellationToken);
 
         var staked = BigInteger.Zero;
         foreach (var contract in shareContracts) {
             // Each share contract contributes both its pooled and its locked BNB; a share contract
             // with 2 pooled and 1 locked adds 3 to the total.
-            staked += await EvmStakingLedger.ReadAsync(client, contract, Abi.Call(PooledSignature, address), "getPooledBNB", 0, logger, cancellationToken);
-            staked += await EvmStakingLedger.ReadAsync(client, contract, Abi.Call(LockedSignature, address, BigInteger.Zero), "lockedBNBs", 0, logger, cancellationToken);
+            staked += await EvmStakingLedger.ReadAsync(client, contract, Abi.Call(PooledSignature, address), "getPooledBNB", 0, _logger, cancellationToken);
+            staked += await EvmStakingLedger.ReadAsync(client, contract, Abi.Call(LockedSignature, address, BigInteger.Zero), "lockedBNBs", 0, _logger, cancellationToken);
         }
 
-        var health = await db.Assets
+        var allShares = await _db.Assets
             .Where(asset => asset.Chain == chain.Key && asset.IsStakingShare)
             .Select(asset => asset.Contract)
             .ToListAsync(cancellationToken);
         // Share contracts are excluded alongside the StakeHub address, so transfers of the share
         // tokens themselves are never booked as rewards.
-        var ignored = health.Append(StakeHubContract).ToHashSet(StringComparer.Ordinal);
+        var ignored = allShares.Append(StakeHubContract).ToHashSet(StringComparer.Ordinal);
 
-        var result = await inner.StoreRewardAsync(client, chain, address, StakeHubContract, ignored, staked, cancellationToken);
+        var result = await _ledger.StoreRewardAsync(client, chain, address, StakeHubContract, ignored, staked, cancellationToken);
         return (result, isNew, staked);
     }
 
     async Task<List<string>> ShareContractsAsync(string chain, string address, CancellationToken cancellationToken)
     {
-        var shares = await db.Assets
+        var shares = await _db.Assets
             .Where(asset => asset.Chain == chain && asset.IsStakingShare)
             .Select(asset => asset.Contract)
             .ToListAsync(cancellationToken);
@@ -98,7 +98,7 @@ public class BscStakingService
 
         // All token records on the chain are loaded and filtered in memory, because the contract
         // and parties are only known after parsing each payload.
-        var payloads = await db.RawRecords
+        var payloads = await _db.RawRecords
             .Where(record => record.RawTransaction.Chain == chain && record.Kind == RawRecordKind.Token)
             .Select(record => record.Payload)
             .ToListAsync(cancellationToken);

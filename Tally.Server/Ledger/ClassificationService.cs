@@ -16,10 +16,10 @@ namespace Tally.Server.Ledger;
 
 public partial class ClassificationService(TallyDbContext _db, AssetStore _assets, ILogger<ClassificationService> _logger)
 {
-    // Сколько транзакций за один проход.
+    // How many transactions one pass takes.
     const int BatchSize = 200;
 
-    // Всё подряд, id по возрастанию.
+    // Everything, ids ascending.
     public async Task<int> ClassifyAllAsync(CancellationToken cancellationToken)
     {
         // Ids only, ordered ascending, so batches follow insertion order without loading whole
@@ -33,7 +33,7 @@ public partial class ClassificationService(TallyDbContext _db, AssetStore _asset
         return ids.Count;
     }
 
-    // Точечно — только переданные.
+    // Targeted: only the ones passed in.
     public async Task ClassifyAsync(IReadOnlyCollection<long> rawTransactionIds, CancellationToken cancellationToken)
     {
         // Distinct drops repeated ids so no transaction is classified twice in one call; Chunk
@@ -41,7 +41,7 @@ public partial class ClassificationService(TallyDbContext _db, AssetStore _asset
         foreach (long[] batch in rawTransactionIds.Distinct().Chunk(BatchSize))
         {
             await ClassifyBatchAsync(batch, cancellationToken);
-            // Кеш трекера — неограниченный словарь: без очистки он растёт с числом просмотренных сущностей.
+            // The tracker cache is an unbounded dictionary: uncleared, it grows with every entity seen.
             _db.ChangeTracker.Clear();
         }
     }

@@ -14,8 +14,8 @@ public class EvmProviderFactory
     private IHttpClientFactory _httpClientFactory;
     private IConfiguration _configuration;
 
-    public EvmProviderFactory(ISettings _settings, IHttpClientFactory _httpClientFactory, IConfiguration _configuration)
-        => (this._settings, this._httpClientFactory, this._configuration) = (_settings, _httpClientFactory, _configuration);
+    public EvmProviderFactory(ISettings settings, IHttpClientFactory httpClientFactory, IConfiguration configuration)
+        => (_settings, _httpClientFactory, _configuration) = (settings, httpClientFactory, configuration);
 
     /// <summary>
     /// A chain with no Alchemy network must use Etherscan; a chain listed in the settings array
@@ -27,7 +27,7 @@ public class EvmProviderFactory
 
     public IEvmProvider Create(ChainInfo chain)
     {
-        var http = _httpClientFactory.CreateClient("chains");
+        var http = _httpClientFactory.CreateClient(EvmSyncService.HttpClientName);
         // Defaults to 100 ms between requests when the setting is absent.
         var interval = _configuration.GetValue<TimeSpan>("Chains:MinRequestInterval", TimeSpan.FromMilliseconds(100));
 

@@ -17,7 +17,7 @@ public class EvmStakingLedger
     private TallyDbContext _db;
     private LedgerStore _store;
 
-    public EvmStakingLedger(TallyDbContext _db, LedgerStore _store) => (this._db, this._store) = (_db, _store);
+    public EvmStakingLedger(TallyDbContext db, LedgerStore store) => (_db, _store) = (db, store);
 
     /// <summary>
     /// Returns true only when a new position row was written; an existing wallet, chain and hub
@@ -86,7 +86,7 @@ public class EvmStakingLedger
 
         // Converts from decimal units. For example, 1.5 with 18 decimals becomes 1.5e18. The
         // double power of ten can lose precision for large decimal counts.
-        return new BigInteger(decimal.Round(principal * (decimal)Math.Pow(10, (double)chain.NativeDecimals), 0));
+        return new BigInteger(decimal.Round(principal * (decimal)Math.Pow(10, chain.NativeDecimals), 0));
     }
 
     private async Task<BigInteger> RecordedAsync(string chain, string address, string hub, CancellationToken cancellationToken)

@@ -50,14 +50,14 @@ public class LedgerStore(TallyDbContext _db)
         // Fingerprints compare ordinally; adding to the set as we filter also drops duplicates
         // within this same fetch, not just those already stored.
         var known = transaction.Records.Select(record => record.Fingerprint).ToHashSet(StringComparer.Ordinal);
-        var frames = group.Where(record => known.Add(record.Fingerprint)).ToList();
-        foreach (ChainRecord record in frames)
+        var added = group.Where(record => known.Add(record.Fingerprint)).ToList();
+        foreach (ChainRecord record in added)
         {
           transaction.Records.Add(new RawRecord { Kind = record.Kind, Fingerprint = record.Fingerprint, Payload = record.Payload });
         }
 
-        newRecords += frames.Count;
-        if (frames.Count > 0) changed.Add(transaction);
+        newRecords += added.Count;
+        if (added.Count > 0) changed.Add(transaction);
       }
 
       await _db.SaveChangesAsync(cancellationToken);

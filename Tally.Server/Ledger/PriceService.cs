@@ -14,11 +14,11 @@ namespace Tally.Server.Ledger;
 /// <summary>Fills in historical EUR prices for the assets the ledger holds or moves, at each year's valuation points.</summary>
 public class PriceService
 {
-    private readonly TallyDbContext db;
-    private readonly LedgerQueries ledger;
-    private readonly ISettings settings;
-    private readonly IHttpClientFactory httpClientFactory;
-    private readonly ILogger<PriceService> logger;
+    private readonly TallyDbContext _db;
+    private readonly LedgerQueries _ledger;
+    private readonly ISettings _settings;
+    private readonly IHttpClientFactory _httpClientFactory;
+    private readonly ILogger<PriceService> _logger;
 
     /// <summary>The name the provider client is configured under, shared with other price sources.</summary>
     public const string HttpClientName = "prices";
@@ -27,13 +27,13 @@ public class PriceService
     private const int CoinsPerCall = 40;
 
     /// <summary>Injected.</summary>
-    public PriceService(TallyDbContext _db, LedgerQueries _ledger, ISettings _settings, IHttpClientFactory _httpClientFactory, ILogger<PriceService> _logger)
+    public PriceService(TallyDbContext db, LedgerQueries ledger, ISettings settings, IHttpClientFactory httpClientFactory, ILogger<PriceService> logger)
     {
-        db = _db;
-        ledger = _ledger;
-        settings = _settings;
-        httpClientFactory = _httpClientFactory;
-        logger = _logger;
+        _db = db;
+        _ledger = ledger;
+        _settings = settings;
+        _httpClientFactory = httpClientFactory;
+        _logger = logger;
     }
 
     /// <summary>What an asset is priced by: its PriceId, then the native coin's id, then the token contract.</summary>
@@ -55,18 +55,18 @@ public class PriceService
     /// <summary>Which (asset, valuation time) pairs still need a price, oldest first. Empty means nothing is missing.</summary>
     public async Task<List<(long AssetId, DateTime Timestamp)>> FindNeededAsync(DateTime nowUtc, CancellationToken cancellationToken)
     {
-        var calendar = ledger.Calendar();
+        var calendar = _ledger.Calendar();
 
         // DateTime.MaxValue takes every flow, so valuation years span the whole ledger. With no
         // flows there is no start year, so we return before calling Min.
-        var flows = (await ledger.FlowsBeforeAsync(DateTime.MaxValue, null, cancellationToken)).WithExternalStaking();
+        var flows = (await _ledger.FlowsBeforeAsync(DateTime.MaxValue, null, cancellationToken)).WithExternalStaking();
         if (flows.Count == 0)
         {
             return new List<(long AssetId, DateTime Timestamp)>();
         }
 
         // Spam and staking shares are never priced.
-        var assetIds = await db.Assets
+        var excluded = await _db.Assets
             .Where(asset => asset.IsSpam || asset.IsStakingShare)
             .Select(asset => asset.Id)
             .ToListAsync(cancellationToken);
@@ -86,11 +86,11 @@ public class PriceService
             var held = YearReportBuilder.BalancesBefore(flows, start)
                 .Concat(YearReportBuilder.BalancesBefore(flows, end))
                 .Where(pair => pair.Value != 0)
-                .Select(pair => pair.Key.Item2);
+                .Select(pair => pair.Key.AssetId);
             var moved = flows
                 .Where(flow => flow.Time >= start && flow.Time < end)
                 .Select(flow => flow.AssetId);
-            foreach (var assetId in held.Concat(moved).Distinct().Except(assetIds))
+            foreach (var assetId in held.Concat(moved).Distinct().Except(excluded))
             {
                 // A HashSet is used because one asset and timestamp pair is reached from several
                 // years. For example, the year-end of year Y-1 is also asked for while walking
@@ -102,13 +102,13 @@ public class PriceService
 
         // A row without a EUR price becomes due again once it is older than this. For example,
         // with a 7-day setting, a miss fetched 8 days ago is asked for again.
-        var retryBefore = nowUtc - settings.Get<TimeSpan>("prices.retryMissingAfter");
+        var retryBefore = nowUtc - _settings.Get<TimeSpan>("prices.retryMissingAfter");
 
         // A found price is never refetched; a missing one only once prices.retryMissingAfter has passed.
         var assetIdsForNeeded = needed.Select(pair => pair.AssetId).Distinct().ToList();
         // The Eur and FetchedAt test runs in memory, after ToListAsync. Only the AssetId filter
         // reaches the database.
-        var done = (await db.Prices
+        var done = (await _db.Prices
             .Where(price => assetIdsForNeeded.Contains(price.AssetId))
             .Select(price => new { price.AssetId, price.Timestamp, price.Eur, price.FetchedAt })
             .ToListAsync(cancellationToken))
@@ -134,14 +134,14 @@ public class PriceService
             return new BackfillResult(0, 0, 0, 0);
         }
 
-        var calendar = ledger.Calendar();
+        var calendar = _ledger.Calendar();
         var assetIds = needed.Select(pair => pair.AssetId).Distinct().ToList();
-        var assets = await db.Assets
+        var assets = await _db.Assets
             .Where(asset => assetIds.Contains(asset.Id))
             .ToDictionaryAsync(asset => asset.Id, cancellationToken);
 
-        var llama = new DefiLlamaClient(httpClientFactory.CreateClient(HttpClientName), settings.Get<string>("prices.defillama.url"));
-        var fx = new FrankfurterClient(httpClientFactory.CreateClient(HttpClientName), settings.Get<string>("prices.fx.url"));
+        var llama = new DefiLlamaClient(_httpClientFactory.CreateClient(HttpClientName), _settings.Get<string>("prices.defillama.url"));
+        var fx = new FrankfurterClient(_httpClientFactory.CreateClient(HttpClientName), _settings.Get<string>("prices.fx.url"));
 
         // One USD/EUR rate per local day, fetched once and reused for every price on it.
         var rates = new Dictionary<DateOnly, decimal>();
@@ -174,7 +174,7 @@ public class PriceService
                 catch (ChainProviderException error)
                 {
                     // Not rethrown: the next run tries again. One site down must not stop the others.
-                    logger.LogWarning("Prices at {Timestamp:u}: {Error}", group.Key, error.Message);
+                    _logger.LogWarning("Prices at {Timestamp:u}: {Error}", group.Key, error.Message);
                     // Failed pairs get no row, so they are not marked done and are picked up again
                     // on the next run.
                     failed += chunk.Length;
@@ -186,11 +186,11 @@ public class PriceService
                     // An existing row is updated rather than added. A retried miss therefore
                     // overwrites its earlier record and never creates a second row for the same
                     // asset and timestamp.
-                    var price = await db.Prices.SingleOrDefaultAsync(item => item.AssetId == assetId && item.Timestamp == group.Key, cancellationToken);
+                    var price = await _db.Prices.SingleOrDefaultAsync(item => item.AssetId == assetId && item.Timestamp == group.Key, cancellationToken);
                     if (price is null)
                     {
                         price = new Price { AssetId = assetId, Timestamp = group.Key };
-                        db.Prices.Add(price);
+                        _db.Prices.Add(price);
                     }
 
                     price.Source = $"defillama:{priceId}";
@@ -216,11 +216,11 @@ public class PriceService
 
                 // Saved per chunk, so chunks already written stay written if a later request fails
                 // or the run is cancelled.
-                await db.SaveChangesAsync(cancellationToken);
+                await _db.SaveChangesAsync(cancellationToken);
             }
         }
 
-        logger.LogInformation("Prices backfill: {Found} found, {Missing} without a price, {Failed} not fetched.", found, missing, failed);
+        _logger.LogInformation("Prices backfill: {Found} found, {Missing} without a price, {Failed} not fetched.", found, missing, failed);
         // Every needed pair lands in exactly one of found, missing or failed, so the three counts
         // add up to needed.Count.
         return new BackfillResult(needed.Count, found, missing, failed);

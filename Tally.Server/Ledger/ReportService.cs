@@ -10,10 +10,10 @@ public class ReportService
     private TallyDbContext _db;
     private LedgerQueries _ledger;
 
-    public ReportService(TallyDbContext _db, LedgerQueries _ledger)
+    public ReportService(TallyDbContext db, LedgerQueries ledger)
     {
-        this._db = _db;
-        this._ledger = _ledger;
+        _db = db;
+        _ledger = ledger;
     }
 
     public async Task<YearReport> BuildAsync(int year, DateTime nowUtc, CancellationToken cancellationToken)

@@ -95,8 +95,8 @@ public class SolanaSyncService(
         var positionsChanged = await UpdatePositionsAsync(walletId, chain.Key, open, seenInTransactions, epoch, cancellationToken);
 
         var tokens = transactions.Tokens().ToList();
-        var known_ = await _db.Assets.Where(asset => asset.Chain == chain.Key && asset.Symbol != AssetStore.PlaceholderSymbol).Select(asset => asset.Contract).ToListAsync(cancellationToken);
-        var unknownMints = tokens.Select(token => token.Contract).Except(known_).ToList();
+        var knownMints = await _db.Assets.Where(asset => asset.Chain == chain.Key && asset.Symbol != AssetStore.PlaceholderSymbol).Select(asset => asset.Contract).ToListAsync(cancellationToken);
+        var unknownMints = tokens.Select(token => token.Contract).Except(knownMints).ToList();
         // Metadata is requested only for mints with no stored asset or a placeholder, so known
         // tokens cost no provider call.
         var metadata = unknownMints.Count > 0 ? (await client.GetTokenMetadataAsync(unknownMints, cancellationToken)).ToDictionary(item => item.Mint) : [];
@@ -286,7 +286,7 @@ public class SolanaSyncService(
         var holdings = await client.GetTokenHoldingsAsync(address, cancellationToken);
         // Lamports are turned into SOL with 9 decimals; example: 1_500_000_000 becomes 1.5. A
         // value that cannot be parsed gives 0.
-        var balances = new List<(long AssetId, decimal Balance)> { (native.Id, lamports.ToString(CultureInfo.InvariantCulture).ToAmount(9).GetValueOrDefault()) };
+        var balances = new List<(long AssetId, decimal Balance)> { (native.Id, lamports.ToString(CultureInfo.InvariantCulture).ToAmount(SolanaRecords.NativeDecimals).GetValueOrDefault()) };
         foreach (var asset in moved.Values)
         {
             var holding = holdings.FirstOrDefault(item => item.Mint == asset.Contract);
@@ -309,7 +309,7 @@ public class SolanaSyncService(
         var url = _settings.Get<string>("chains.alchemy.url").Replace("{network}", chain.AlchemyNetwork) + Uri.EscapeDataString(apiKey);
         // The minimum gap between requests defaults to 100 ms when it is not configured.
         var interval = _configuration.GetValue("Chains:MinRequestInterval", TimeSpan.FromMilliseconds(100));
-        return new SolanaRpcClient(_httpClientFactory.CreateClient("chains"), new SolanaEndpoint(url), interval);
+        return new SolanaRpcClient(_httpClientFactory.CreateClient(EvmSyncService.HttpClientName), new SolanaEndpoint(url), interval);
     }
 
     /// <summary>

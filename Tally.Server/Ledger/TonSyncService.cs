@@ -6,6 +6,7 @@ using Tally.Chains;
 using Tally.Chains.Evm;
 using Tally.Chains.Ton;
 using Tally.Domain.Chains;
+using Tally.Domain.Classification;
 using Tally.Domain.Raw;
 using Tally.Domain.Staking;
 using Tally.Domain.Wallets;
@@ -27,23 +28,23 @@ public class TonSyncService
     public const string Provider = "tonapi";
 
     public TonSyncService(
-        TallyDbContext _db,
-        ISettings _settings,
-        IHttpClientFactory _httpClientFactory,
-        IConfiguration _configuration,
-        AssetStore _assets,
-        LedgerStore _store,
-        ClassificationService _classification,
-        ILogger<TonSyncService> _logger)
+        TallyDbContext db,
+        ISettings settings,
+        IHttpClientFactory httpClientFactory,
+        IConfiguration configuration,
+        AssetStore assets,
+        LedgerStore store,
+        ClassificationService classification,
+        ILogger<TonSyncService> logger)
     {
-        this._db = _db;
-        this._settings = _settings;
-        this._httpClientFactory = _httpClientFactory;
-        this._configuration = _configuration;
-        this._assets = _assets;
-        this._store = _store;
-        this._classification = _classification;
-        this._logger = _logger;
+        _db = db;
+        _settings = settings;
+        _httpClientFactory = httpClientFactory;
+        _configuration = configuration;
+        _assets = assets;
+        _store = store;
+        _classification = classification;
+        _logger = logger;
     }
 
     public async Task<SyncResult> SyncAsync(long walletChainId, CancellationToken cancellationToken)
@@ -171,7 +172,7 @@ public class TonSyncService
         {
             var facts = TonRecords.ToFacts(chain, stored.Hash, stored.Time, [(stored.Kind, stored.Payload)]);
             if (facts.Sender != address) continue;
-            foreach (var leg in facts.Legs.Where(leg => leg.Kind == Tally.Domain.Classification.LegKind.Transfer && leg.Asset == "native"))
+            foreach (var leg in facts.Legs.Where(leg => leg.Kind == LegKind.Transfer && leg.Asset == "native"))
             {
                 if (leg.From == address && leg.To is not null && external.ContainsKey(leg.To)) external[leg.To] += leg.Amount;
                 else if (leg.To == address && leg.From is not null && external.ContainsKey(leg.From)) external[leg.From] -= leg.Amount;
@@ -181,16 +182,16 @@ public class TonSyncService
         var detected = DateTime.UtcNow;
         foreach (var pool in pools)
         {
-            var walletLt = positions.FirstOrDefault(position => position.Pool == pool)?.Value ?? BigInteger.Zero;
+            var held = positions.FirstOrDefault(position => position.Pool == pool)?.Value ?? BigInteger.Zero;
             var prefix = TonRecords.RewardFingerprint(address, pool);
             var recorded = raw.Where(item => item.Kind == RawRecordKind.Reward && item.Fingerprint.StartsWith(prefix, StringComparison.Ordinal)).Aggregate(BigInteger.Zero, (sum, item) => sum + TonRecords.RewardAmount(item.Payload));
             // Outflows are tracked in whole TON as decimals and scaled by 10^9 to nanotons, so 1.5
             // TON becomes 1500000000 before it is compared with the on-chain value.
-            var external9 = new BigInteger(decimal.Round(external[pool] * 1_000_000_000m, 0));
+            var externalNanotons = new BigInteger(decimal.Round(external[pool] * 1_000_000_000m, 0));
             // The reward is what the pool holds now, less net deposits and less rewards already
             // recorded. For example, holding 10.2 TON after a net deposit of 10 TON with 0.1 TON
             // recorded yields 0.1 TON. The result can be negative, and it is then stored as such.
-            var amount = walletLt - external9 - recorded;
+            var amount = held - externalNanotons - recorded;
             if (!amount.IsZero) records.Add(TonRecords.ToRewardRecord(address, pool, amount, detected));
         }
         return records;
@@ -209,7 +210,7 @@ public class TonSyncService
         var assets = await _db.OperationFlows.Where(flow => flow.WalletId == walletId && flow.Asset.Chain == chain.Key && !flow.Asset.IsSpam && flow.Asset.Contract != "native").Select(flow => flow.Asset).Distinct().ToListAsync(cancellationToken);
         // Nanotons are converted to TON using 9 decimals, and an amount that cannot be converted
         // falls back to 0.
-        var values = new List<(long AssetId, decimal Value)> { (native.Id, EvmRecords.ToAmount(nanotons.ToString(CultureInfo.InvariantCulture), 9) ?? 0) };
+        var values = new List<(long AssetId, decimal Value)> { (native.Id, EvmRecords.ToAmount(nanotons.ToString(CultureInfo.InvariantCulture), TonRecords.NativeDecimals) ?? 0) };
         foreach (var asset in assets)
         {
             var holding = jettons.FirstOrDefault(item => item.Master == asset.Contract);
@@ -223,6 +224,6 @@ public class TonSyncService
         var interval = _configuration.GetValue("Chains:MinRequestInterval", TimeSpan.FromMilliseconds(250));
         var apiKey = _settings.Get<string>("chains.tonapi.apiKey");
         if (string.IsNullOrWhiteSpace(apiKey) && interval > TimeSpan.Zero && interval < TimeSpan.FromSeconds(1)) interval = TimeSpan.FromSeconds(1);
-        return new TonApiClient(_httpClientFactory.CreateClient("chains"), _settings.Get<string>("chains.ton.apiUrl"), apiKey, interval);
+        return new TonApiClient(_httpClientFactory.CreateClient(EvmSyncService.HttpClientName), _settings.Get<string>("chains.ton.apiUrl"), apiKey, interval);
     }
 }

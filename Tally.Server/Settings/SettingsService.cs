@@ -28,12 +28,12 @@ public class SettingsService : ISettings
     private volatile IReadOnlyDictionary<string, Setting>? _overrides;
 
     public SettingsService(
-        IServiceScopeFactory _scopeFactory, IConfiguration _configuration,
-        IDataProtectionProvider dataProtectionProvider, ILogger<SettingsService> _logger)
+        IServiceScopeFactory scopeFactory, IConfiguration configuration,
+        IDataProtectionProvider dataProtectionProvider, ILogger<SettingsService> logger)
     {
-        this._scopeFactory = _scopeFactory;
-        this._configuration = _configuration;
-        this._logger = _logger;
+        _scopeFactory = scopeFactory;
+        _configuration = configuration;
+        _logger = logger;
         _protector = dataProtectionProvider.CreateProtector("Tally.Settings.Secrets");
     }
 
