@@ -1,5 +1,8 @@
+using System.Net;
 using Cloud.Dralenex.Shared.Shared.Helpers;
+using Cloud.Dralenex.Shared.Web.Exceptions;
 using Cloud.Dralenex.Shared.Web.Middlewares;
+using Cloud.Dralenex.Shared.Web.Services;
 using Hangfire;
 using Hangfire.Common;
 using Hangfire.Dashboard;
@@ -15,6 +18,7 @@ using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.OpenApi;
 using NLog.Extensions.Logging;
 using Scalar.AspNetCore;
+using Tally.Data;
 using Tally.Server.Jobs;
 using Tally.Server.Ledger;
 using Tally.Server.Services;
@@ -45,8 +49,8 @@ public class Program {
             nlogBuilder.WithSentry(sentryDsn, NLog.LogLevel.Info, true);
         }
         nlogBuilder.Build(null);
-        var _logger = NLog.LogManager.GetCurrentClassLogger();
-        _logger.Info("NLog started");
+        var logger = NLog.LogManager.GetCurrentClassLogger();
+        logger.Info("NLog started");
         #endregion
         builder.Logging.AddNLog(new NLogProviderOptions {
             RemoveLoggerFactoryFilter = false
@@ -64,8 +68,8 @@ public class Program {
             options.KnownProxies.Clear();
             // The dashboard filter reads the remote address after this middleware runs, so a proxy
             // on loopback makes the forwarded client address the one it checks.
-            options.KnownProxies.Add(System.Net.IPAddress.Loopback);
-            options.KnownProxies.Add(System.Net.IPAddress.IPv6Loopback);
+            options.KnownProxies.Add(IPAddress.Loopback);
+            options.KnownProxies.Add(IPAddress.IPv6Loopback);
         });
         var oidcSection = builder.Configuration.GetSection("Authentication:Oidc");
         var authority = oidcSection["Authority"];
@@ -94,28 +98,28 @@ public class Program {
                     ValidAudience = audience,
                     ValidateIssuerSigningKey = true,
                     ValidateLifetime = true,
-                    RoleClaimType = "application/role",
+                    RoleClaimType = Roles.ClaimType,
                     NameClaimType = "name",
                 };
             });
         var adminPolicy = new Microsoft.AspNetCore.Authorization.AuthorizationPolicyBuilder()
             .RequireAuthenticatedUser()
-            .RequireRole("administrator")
+            .RequireRole(Roles.Administrator)
             .Build();
         // The fallback policy makes every endpoint without its own attribute require an
         // authenticated administrator, so anonymous routes must opt out with AllowAnonymous.
         builder.Services.AddAuthorizationBuilder()
-            .AddPolicy("Administrator", adminPolicy)
+            .AddPolicy(Policies.Administrator, adminPolicy)
             .SetFallbackPolicy(adminPolicy);
         builder.Services.AddHttpContextAccessor();
         builder.Services.AddMemoryCache();
-        builder.Services.AddScoped<Tally.Data.TallyDbContext>();
-        builder.Services.AddScoped<Cloud.Dralenex.Shared.Web.Services.ProviderIdentityService, Cloud.Dralenex.Shared.Web.Services.OidcIdentityService>();
-        builder.Services.AddScoped<Tally.Server.Users.CurrentUser>();
+        builder.Services.AddScoped<TallyDbContext>();
+        builder.Services.AddScoped<ProviderIdentityService, OidcIdentityService>();
+        builder.Services.AddScoped<CurrentUser>();
         var dataProtection = builder.Services.AddDataProtection()
             .SetApplicationName("Tally")
-            .PersistKeysToFileSystem(new System.IO.DirectoryInfo(
-                Tally.Data.TallyDbContext.ResolveAppDataPath(
+            .PersistKeysToFileSystem(new DirectoryInfo(
+                TallyDbContext.ResolveAppDataPath(
                     builder.Configuration["DataProtection:KeysPath"] ?? "{appDataPath}\\keys")));
         if (OperatingSystem.IsWindows()) {
             // On Windows the key files are additionally encrypted with machine-scoped DPAPI, so
@@ -126,7 +130,7 @@ public class Program {
         // ISettings resolves to the same singleton, so both registrations share one instance and
         // its state.
         builder.Services.AddSingleton<ISettings>(services => services.GetRequiredService<SettingsService>());
-        builder.Services.AddHttpClient("chains", client => {
+        builder.Services.AddHttpClient(EvmSyncService.HttpClientName, client => {
             client.Timeout = builder.Configuration.GetValue("Chains:Timeout", TimeSpan.FromSeconds(30));
             client.DefaultRequestHeaders.UserAgent.ParseAdd("Tally/1.0");
         });
@@ -141,7 +145,7 @@ public class Program {
         builder.Services.AddScoped<SonicStakingService>();
         builder.Services.AddScoped<BridgeLinkService>();
         builder.Services.AddScoped<LedgerStore>();
-        builder.Services.AddHttpClient("prices", client => {
+        builder.Services.AddHttpClient(PriceService.HttpClientName, client => {
             // The price client reuses the chain timeout setting, so both clients share one timeout
             // value (30 seconds by default).
             client.Timeout = builder.Configuration.GetValue("Chains:Timeout", TimeSpan.FromSeconds(30));
@@ -153,7 +157,7 @@ public class Program {
         var jobsSection = builder.Configuration.GetSection("Jobs");
         // Hangfire persists its own SQLite file: recurring-job schedules
         // survive restarts and get a dashboard (GET /hangfire) to trigger them manually.
-        var hangfireDatabase = Tally.Data.TallyDbContext.ResolveAppDataPath(jobsSection["Database"] ?? "{appDataPath}\\hangfire.db");
+        var hangfireDatabase = TallyDbContext.ResolveAppDataPath(jobsSection["Database"] ?? "{appDataPath}\\hangfire.db");
         builder.Services.AddHangfire(configuration => {
             configuration
                 .SetDataCompatibilityLevel(CompatibilityLevel.Version_180)
@@ -213,7 +217,7 @@ public class Program {
                 document.Components ??= new();
                 document.Components.SecuritySchemes ??= new Dictionary<string, IOpenApiSecurityScheme>()!;
 
-                document.Components.SecuritySchemes["Auth0"] = new OpenApiSecurityScheme
+                document.Components.SecuritySchemes[ScalarSchemes.Auth0] = new OpenApiSecurityScheme
                 {
                     Type = SecuritySchemeType.OAuth2,
                     Description = "Auth0 login (Authorization Code + PKCE)",
@@ -235,7 +239,7 @@ public class Program {
                 {
                     new OpenApiSecurityRequirement
                     {
-                        { new OpenApiSecuritySchemeReference("Auth0", document), [] },
+                        { new OpenApiSecuritySchemeReference(ScalarSchemes.Auth0, document), [] },
                     }
                 };
                 return Task.CompletedTask;
@@ -256,7 +260,7 @@ public class Program {
         // Settings validation failures become 400 responses carrying the exception message; any
         // other exception maps to null and is left to the default handling.
         app.UseHttpException(ex => ex switch {
-            SettingValidationException => new Cloud.Dralenex.Shared.Web.Exceptions.HttpException(400, ex.Message),
+            SettingValidationException => new HttpException(400, ex.Message),
             _ => null,
         });
         if (app.Environment.IsDevelopment()) {
@@ -265,8 +269,8 @@ public class Program {
             app.MapOpenApi("/openapi/{documentName}.json")
                 .AllowAnonymous();
             app.MapScalarApiReference(options =>
-                options.AddPreferredSecuritySchemes("Auth0")
-                    .AddAuthorizationCodeFlow("Auth0", flow => flow
+                options.AddPreferredSecuritySchemes(ScalarSchemes.Auth0)
+                    .AddAuthorizationCodeFlow(ScalarSchemes.Auth0, flow => flow
                         .WithClientId(oidcSection["ClientId"])
                         .WithPkce(Pkce.Sha256)
                         .WithSelectedScopes("openid", "profile")

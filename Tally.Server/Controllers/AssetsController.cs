@@ -45,7 +45,7 @@ public class AssetsController(TallyDbContext _db, IBackgroundJobClient _jobs) : 
             ?? throw new HttpException(StatusCodes.Status404NotFound, "Asset not found.");
 
         var priceId = string.IsNullOrWhiteSpace(request.PriceId) ? null : request.PriceId.Trim();
-        if (priceId?.Length > 200 || priceId?.Contains(':') == false)
+        if (priceId?.Length > Asset.PriceIdMaxLength || priceId?.Contains(':') == false)
         {
             throw new HttpException(StatusCodes.Status400BadRequest, "The price id looks like 'chain:0x…' or 'coingecko:id'.");
         }

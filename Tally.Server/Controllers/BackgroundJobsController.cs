@@ -4,6 +4,7 @@ using Hangfire.Storage;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Tally.Server.Jobs;
+using Tally.Server.Users;
 
 namespace Tally.Server.Controllers;
 
@@ -12,7 +13,7 @@ namespace Tally.Server.Controllers;
 /// authentication. The dashboard stays for the details it has and this doesn't.
 /// </summary>
 [ApiController]
-[Authorize(Policy = "Administrator")]
+[Authorize(Policy = Policies.Administrator)]
 [Route("api/background-jobs")]
 public class BackgroundJobsController(JobStorage _storage, IRecurringJobManager _recurringJobs, IBackgroundJobClient _jobs) : ControllerBase
 {

@@ -3,6 +3,7 @@ using Hangfire;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Tally.Data;
+using Tally.Domain.Chains;
 using Tally.Domain.Labels;
 using Tally.Domain.Wallets;
 using Tally.Server.Jobs;
@@ -107,7 +108,7 @@ public class ContractLabelsController : ControllerBase
 
 	private static (string Chain, string Address, string Protocol) Validate(ContractLabelRequest request)
 	{
-		var chain = Tally.Domain.Chains.ChainCatalog.Find(request.Chain)
+		var chain = ChainCatalog.Find(request.Chain)
 			?? throw new HttpException(400, $"Unknown chain '{request.Chain}'.");
 
 		var address = WalletAddresses.Normalize(chain.Family, request.Address)
@@ -124,7 +125,7 @@ public class ContractLabelsController : ControllerBase
 		// 100-character limit applies to the trimmed value.
 		var value = protocol?.Trim();
 
-		return string.IsNullOrEmpty(value) || value.Length > 100
+		return string.IsNullOrEmpty(value) || value.Length > ContractLabel.ProtocolMaxLength
 			? throw new HttpException(400, "The protocol name is required (at most 100 characters).")
 			: value;
 	}

@@ -64,7 +64,7 @@ public class OperationsController : ControllerBase
             query = query.Where(operation => operation.Chain == chain);
         if (!includeHidden) query = query.Where(operation => !operation.Hidden);
         if (type != null)
-            query = query.Where(operation => (int?)operation.Type == (int?)type);
+            query = query.Where(operation => operation.Type == type);
         if (wallet != null)
             query = query.Where(operation =>
                 operation.Flows.Any(flow => flow.Wallet.PublicId == wallet));
@@ -144,7 +144,7 @@ public class OperationsController : ControllerBase
         // Blank notes are stored as null, and notes are trimmed, then cut to 1000 characters.
         string? note = string.IsNullOrWhiteSpace(request.Note)
             ? null : request.Note.Trim();
-        if (note?.Length > 1000) note = note[..1000];
+        if (note?.Length > OperationOverride.NoteMaxLength) note = note[..OperationOverride.NoteMaxLength];
         // The note is always taken from the request, so sending no note clears any earlier one;
         // with type and hidden also null, the correction is reset.
         Apply(operation, correction, request.Type, request.Hidden, note);
@@ -164,7 +164,7 @@ public class OperationsController : ControllerBase
         // limit of 1000.
         List<Guid> ids = (request.Ids ?? new()).Distinct().ToList();
         if (ids.Count == 0 || ids.Count > 1000)
-            throw new HttpException(400, $"Select between 1 and {1000} operations.");
+            throw new HttpException(400, "Select between 1 and 1000 operations.");
         // Without a reset, a request must set type or hidden; the note cannot be changed in bulk.
         if (!request.Reset && request.Type == null && request.Hidden == null)
             throw new HttpException(400, "Nothing to change.");
@@ -274,7 +274,7 @@ public class OperationsController : ControllerBase
     {
         // Period bounds follow the configured report time zone, so a calendar year in the report
         // starts and ends at local midnight, not at UTC midnight.
-        TimeZoneInfo zone = TimeZoneInfo.FindSystemTimeZoneById(_settings.Get<string>("report.timeZone"));
+        TimeZoneInfo zone = TimeZoneInfo.FindSystemTimeZoneById(_settings.Get<string>(SettingKeys.ReportTimeZone));
         DateTime start = TimeZoneInfo.ConvertTimeToUtc(from.ToDateTime(TimeOnly.MinValue), zone);
         // The end bound is exclusive: the local midnight after the last day, turned into UTC. For
         // a range from 2024-01-01 to 2024-12-31 this is 2025-01-01 00:00 in the report time zone.

@@ -8,7 +8,7 @@ namespace Tally.Server.Controllers;
 
 /// <summary>Reads and writes the stored preferences.</summary>
 [ApiController]
-[Authorize(Policy = "Administrator")]
+[Authorize(Policy = Policies.Administrator)]
 [Route("api/settings")]
 public class SettingsController(SettingsService _settings, CurrentUser _currentUser) : ControllerBase
 {

@@ -165,7 +165,7 @@ public class WalletsController(TallyDbContext _db, IBackgroundJobClient _jobs) :
 		// Null, blank, or over 100 characters after trimming is rejected; the stored label is the
 		// trimmed one.
 		if (string.IsNullOrEmpty(trimmed) || trimmed.Length > 100)
-			throw new HttpException(StatusCodes.Status400BadRequest, $"The label is required (at most {100} characters).");
+			throw new HttpException(StatusCodes.Status400BadRequest, "The label is required (at most 100 characters).");
 		return trimmed;
 	}
 

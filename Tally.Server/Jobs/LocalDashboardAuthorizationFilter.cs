@@ -1,3 +1,4 @@
+using System.Net;
 using Hangfire.Dashboard;
 using Microsoft.AspNetCore.Http;
 
@@ -29,15 +30,15 @@ public sealed class LocalDashboardAuthorizationFilter: IDashboardAuthorizationFi
 
     public static bool IsLocal(string? remoteIpAddress, string requestHost) {
         // A missing or unparsable remote address is denied.
-        if (remoteIpAddress is null || !System.Net.IPAddress.TryParse(remoteIpAddress, out System.Net.IPAddress? remote)) {
+        if (remoteIpAddress is null || !IPAddress.TryParse(remoteIpAddress, out IPAddress? remote)) {
             return false;
         }
-        if (System.Net.IPAddress.IsLoopback(remote)) {
+        if (IPAddress.IsLoopback(remote)) {
             return true;
         }
         // Otherwise access is granted only when the remote address equals the given host address
         // exactly; an empty host never parses and so denies.
-        return System.Net.IPAddress.TryParse(requestHost ?? "", out System.Net.IPAddress? host)
+        return IPAddress.TryParse(requestHost ?? "", out IPAddress? host)
                && host.Equals(remote);
     }
 }

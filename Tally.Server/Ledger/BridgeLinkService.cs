@@ -37,7 +37,7 @@ public partial class BridgeLinkService(TallyDbContext _db, ISettings _settings, 
         var ins = await SidesAsync(_inTypes, linkedIn, false, cancellationToken);
         var created = new List<OperationLink>();
 
-        var lifi = new LifiClient(_httpClientFactory.CreateClient(PriceService.HttpClientName), _settings.Get<string>("bridges.lifiUrl"));
+        var lifi = new LifiClient(_httpClientFactory.CreateClient(PriceService.HttpClientName), _settings.Get<string>(SettingKeys.BridgesLifiUrl));
 
         // LI.FI is identified by the destination transaction, which links operations directly.
         foreach (var outSide in outs.Where(side => side.Protocol == "LI.FI").ToList())
@@ -87,7 +87,7 @@ public partial class BridgeLinkService(TallyDbContext _db, ISettings _settings, 
 
         var byApi = created.Count;
         var matches = BridgeMatcher.Match(outs.Select(side => side.Side), ins.Where(side => !linkedIn.Contains(side.Side.OperationId)).Select(side => side.Side),
-            _settings.Get<TimeSpan>("bridges.window"), (decimal)_settings.Get<double>("bridges.tolerance"));
+            _settings.Get<TimeSpan>(SettingKeys.BridgesWindow), (decimal)_settings.Get<double>(SettingKeys.BridgesTolerance));
 
         // Rejected pairs are skipped here too. Confidence comes from the matcher, while API links
         // always use 1.

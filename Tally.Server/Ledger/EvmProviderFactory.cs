@@ -23,7 +23,7 @@ public class EvmProviderFactory
     /// </summary>
     public bool UsesEtherscan(ChainInfo chain)
         => chain.AlchemyNetwork is null ||
-           (_settings.Get<string[]>("chains.evm.etherscanChains") ?? []).Contains(chain.Key, StringComparer.Ordinal);
+           (_settings.Get<string[]>(SettingKeys.EvmEtherscanChains) ?? []).Contains(chain.Key, StringComparer.Ordinal);
 
     public IEvmProvider Create(ChainInfo chain)
     {
@@ -33,23 +33,23 @@ public class EvmProviderFactory
 
         if (UsesEtherscan(chain))
         {
-            var apiKey = _settings.Get<string>("chains.etherscan.apiKey");
+            var apiKey = _settings.Get<string>(SettingKeys.EtherscanApiKey);
             if (string.IsNullOrWhiteSpace(apiKey))
                 throw new ChainProviderException($"No Etherscan API key: set chains.etherscan.apiKey ({chain.Name} uses Etherscan).");
 
             // Assumes every Etherscan chain has an EVM chain id; a null here throws.
-            var endpoint = new EtherscanEndpoint(_settings.Get<string>("chains.etherscan.url"), chain.EvmChainId!.Value, apiKey);
+            var endpoint = new EtherscanEndpoint(_settings.Get<string>(SettingKeys.EtherscanUrl), chain.EvmChainId!.Value, apiKey);
             // Positive intervals below 250 ms are raised to 250 ms for Etherscan, e.g. the 100 ms
             // default becomes 250 ms. Zero or negative stays as configured.
             return new EtherscanEvmProvider(new EtherscanClient(http, endpoint, interval > TimeSpan.Zero && interval < _etherscanInterval ? _etherscanInterval : interval));
         }
 
-        var alchemyKey = _settings.Get<string>("chains.alchemy.apiKey");
+        var alchemyKey = _settings.Get<string>(SettingKeys.AlchemyApiKey);
         if (string.IsNullOrWhiteSpace(alchemyKey))
             throw new ChainProviderException("No Alchemy API key: set chains.alchemy.apiKey.");
 
         // The key is URL-escaped and appended after the network is substituted into the template.
-        var url = _settings.Get<string>("chains.alchemy.url").Replace("{network}", chain.AlchemyNetwork!) + Uri.EscapeDataString(alchemyKey);
+        var url = _settings.Get<string>(SettingKeys.AlchemyUrl).Replace("{network}", chain.AlchemyNetwork!) + Uri.EscapeDataString(alchemyKey);
         return new AlchemyEvmProvider(new AlchemyClient(http, new AlchemyEndpoint(url), interval));
     }
 }

@@ -84,7 +84,7 @@ public class EvmSyncService(
         // Stops short of the head by the configured confirmations, so reorg-prone blocks are left
         // for a later pass. With head 1000 and 12 confirmations the window ends at 988. It is
         // clamped at 0 on a young chain.
-        long toBlock = Math.Max(0, latest - _settings.Get<int>("chains.evm.confirmations"));
+        long toBlock = Math.Max(0, latest - _settings.Get<int>(SettingKeys.EvmConfirmations));
         // A wallet never synced starts at block 0. Otherwise the window starts one past the last
         // synced block.
         long fromBlock = (walletChain.SyncedThroughBlock ?? -1) + 1;

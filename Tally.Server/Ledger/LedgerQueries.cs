@@ -10,7 +10,7 @@ namespace Tally.Server.Ledger;
 /// </summary>
 public class LedgerQueries(TallyDbContext _db, ISettings _settings) {
     public ReportCalendar Calendar() => new(TimeZoneInfo.FindSystemTimeZoneById(
-        _settings.Get<string>("report.timeZone")));
+        _settings.Get<string>(SettingKeys.ReportTimeZone)));
 
     /// <summary>
     /// Every movement already recorded before an instant, which opens a period's lots

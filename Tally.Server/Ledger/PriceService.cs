@@ -102,7 +102,7 @@ public class PriceService
 
         // A row without a EUR price becomes due again once it is older than this. For example,
         // with a 7-day setting, a miss fetched 8 days ago is asked for again.
-        var retryBefore = nowUtc - _settings.Get<TimeSpan>("prices.retryMissingAfter");
+        var retryBefore = nowUtc - _settings.Get<TimeSpan>(SettingKeys.PricesRetryMissingAfter);
 
         // A found price is never refetched; a missing one only once prices.retryMissingAfter has passed.
         var assetIdsForNeeded = needed.Select(pair => pair.AssetId).Distinct().ToList();
@@ -140,8 +140,8 @@ public class PriceService
             .Where(asset => assetIds.Contains(asset.Id))
             .ToDictionaryAsync(asset => asset.Id, cancellationToken);
 
-        var llama = new DefiLlamaClient(_httpClientFactory.CreateClient(HttpClientName), _settings.Get<string>("prices.defillama.url"));
-        var fx = new FrankfurterClient(_httpClientFactory.CreateClient(HttpClientName), _settings.Get<string>("prices.fx.url"));
+        var llama = new DefiLlamaClient(_httpClientFactory.CreateClient(HttpClientName), _settings.Get<string>(SettingKeys.PricesDefiLlamaUrl));
+        var fx = new FrankfurterClient(_httpClientFactory.CreateClient(HttpClientName), _settings.Get<string>(SettingKeys.PricesFxUrl));
 
         // One USD/EUR rate per local day, fetched once and reused for every price on it.
         var rates = new Dictionary<DateOnly, decimal>();

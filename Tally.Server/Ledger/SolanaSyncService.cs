@@ -299,14 +299,14 @@ public class SolanaSyncService(
 
     private SolanaRpcClient CreateClient()
     {
-        var apiKey = _settings.Get<string>("chains.alchemy.apiKey");
+        var apiKey = _settings.Get<string>(SettingKeys.AlchemyApiKey);
         // A missing key fails as a provider error, so it is recorded on the wallet like any other
         // failed sync.
         if (string.IsNullOrWhiteSpace(apiKey)) throw new ChainProviderException("No Alchemy API key: set chains.alchemy.apiKey.");
         var chain = ChainCatalog.Get("solana");
         // The API key is escaped and appended to the end of the URL after the network is filled
         // in.
-        var url = _settings.Get<string>("chains.alchemy.url").Replace("{network}", chain.AlchemyNetwork) + Uri.EscapeDataString(apiKey);
+        var url = _settings.Get<string>(SettingKeys.AlchemyUrl).Replace("{network}", chain.AlchemyNetwork) + Uri.EscapeDataString(apiKey);
         // The minimum gap between requests defaults to 100 ms when it is not configured.
         var interval = _configuration.GetValue("Chains:MinRequestInterval", TimeSpan.FromMilliseconds(100));
         return new SolanaRpcClient(_httpClientFactory.CreateClient(EvmSyncService.HttpClientName), new SolanaEndpoint(url), interval);

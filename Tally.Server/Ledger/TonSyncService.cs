@@ -222,8 +222,8 @@ public class TonSyncService
     TonApiClient CreateClient()
     {
         var interval = _configuration.GetValue("Chains:MinRequestInterval", TimeSpan.FromMilliseconds(250));
-        var apiKey = _settings.Get<string>("chains.tonapi.apiKey");
+        var apiKey = _settings.Get<string>(SettingKeys.TonApiKey);
         if (string.IsNullOrWhiteSpace(apiKey) && interval > TimeSpan.Zero && interval < TimeSpan.FromSeconds(1)) interval = TimeSpan.FromSeconds(1);
-        return new TonApiClient(_httpClientFactory.CreateClient(EvmSyncService.HttpClientName), _settings.Get<string>("chains.ton.apiUrl"), apiKey, interval);
+        return new TonApiClient(_httpClientFactory.CreateClient(EvmSyncService.HttpClientName), _settings.Get<string>(SettingKeys.TonApiUrl), apiKey, interval);
     }
 }

@@ -4,7 +4,7 @@ namespace Tally.Server.Settings;
 
 /// <summary>
 /// Every runtime-configurable setting. Values themselves live in the database
-/// (<see cref="Tally.Data.Entities.ApplicationSetting"/>); these definitions only describe them.
+/// (<see cref="Tally.Domain.Settings.Setting"/>); these definitions only describe them.
 /// </summary>
 public static class SettingKeys
 {
