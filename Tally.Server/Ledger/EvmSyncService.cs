@@ -106,20 +106,18 @@ public class EvmSyncService(
         await _assets.EnsureTokensAsync(chain.Key, batch.Tokens, cancellationToken);
         // A chain's own LST is exactly the contract the staking services would scan for, so
         // flagging it here lets the existing case cover it.
-        bool sharesFound = chain.Key == "bsc" && await _staking.MarkSharesAsync(chain.Key,
+        bool sharesFound = chain.Key == ChainCatalog.Bsc && await _staking.MarkSharesAsync(chain.Key,
             batch.StakingShareContracts, cancellationToken);
         StoreResult stored = await _store.StoreRecordsAsync(chain.Key, provider.Name, batch.Records,
             cancellationToken);
-        List<long> touched = stored.Touched;
         int newTransactions = stored.NewTransactions;
-        int newRecords = stored.NewRecords;
-        await _classification.ClassifyAsync(touched, cancellationToken);
+        await _classification.ClassifyAsync(stored.Touched, cancellationToken);
         // Stays zero on chains without a staking service, so only the liquid balance is counted.
         BigInteger staked = BigInteger.Zero;
         var staking = chain.Key switch {
-            "bsc" => await _staking.SyncAsync(provider, walletChain.WalletId, address, chain,
+            ChainCatalog.Bsc => await _staking.SyncAsync(provider, walletChain.WalletId, address, chain,
                 cancellationToken),
-            "sonic" => await _sonicStaking.SyncAsync(provider, walletChain.WalletId, address, chain,
+            ChainCatalog.Sonic => await _sonicStaking.SyncAsync(provider, walletChain.WalletId, address, chain,
                 cancellationToken),
             _ => default(( StoreResult, bool, BigInteger)?)
         };
@@ -147,7 +145,7 @@ public class EvmSyncService(
         }
         await ReadBalancesAsync(provider, walletChain.WalletId, walletChain.Wallet.Address, chain,
             staked, cancellationToken);
-        return new SyncResult(fromBlock, toBlock, newTransactions, newRecords);
+        return new SyncResult(fromBlock, toBlock, newTransactions, stored.NewRecords);
     }
 
     async Task ReadBalancesAsync(IEvmProvider provider, long walletId, string address,

@@ -303,7 +303,7 @@ public class SolanaSyncService(
         // A missing key fails as a provider error, so it is recorded on the wallet like any other
         // failed sync.
         if (string.IsNullOrWhiteSpace(apiKey)) throw new ChainProviderException("No Alchemy API key: set chains.alchemy.apiKey.");
-        var chain = ChainCatalog.Get("solana");
+        var chain = ChainCatalog.Get(ChainCatalog.Solana);
         // The API key is escaped and appended to the end of the URL after the network is filled
         // in.
         var url = _settings.Get<string>(SettingKeys.AlchemyUrl).Replace("{network}", chain.AlchemyNetwork) + Uri.EscapeDataString(apiKey);
