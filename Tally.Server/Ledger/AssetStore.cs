@@ -122,6 +122,6 @@ public class AssetStore
     /// Null passes through unchanged; with a length of 50, a 60-character symbol keeps its first 50
     /// characters.
     /// </summary>
-    private static string Truncate(string value, int length)
-        => value?.Length > length ? value[..length] : value!;
+    internal static string? Truncate(string? value, int length)
+        => value?.Length > length ? value[..length] : value;
 }

@@ -87,8 +87,8 @@ public partial class ClassificationService
                 operation.Time = transaction.Time;
                 operation.DetectedType = result.Type;
                 operation.Failed = facts.Failed;
-                operation.Protocol = Cut(result.Protocol, Operation.ProtocolMaxLength);
-                operation.Method = Cut(facts.Method, Operation.MethodMaxLength);
+                operation.Protocol = AssetStore.Truncate(result.Protocol, Operation.ProtocolMaxLength);
+                operation.Method = AssetStore.Truncate(facts.Method, Operation.MethodMaxLength);
                 operation.Type = correction?.Type ?? BridgeLinkService.EffectiveType(result.Type,
                     links.Any(link => link.InOperationId == operation.Id), links.Any(link => link.OutOperationId == operation.Id));
                 operation.Hidden = correction?.Hidden ?? result.Hidden;
@@ -109,6 +109,4 @@ public partial class ClassificationService
 
         await _db.SaveChangesAsync(cancellationToken);
     }
-
-    static string? Cut(string? text, int length) => text?.Length > length ? text[..length] : text;
 }
